@@ -1,0 +1,10 @@
+namespace Selnolia.NetworkManager.AdminClient;
+
+public enum ConnectionState
+{
+    Disconnected,
+    Connecting,
+    Online,
+    Reconnecting,
+    AuthenticationFailed,
+}

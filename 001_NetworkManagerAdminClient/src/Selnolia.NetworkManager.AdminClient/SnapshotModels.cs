@@ -1,0 +1,6 @@
+namespace Selnolia.NetworkManager.AdminClient;
+public sealed record TerminalRecord(string Id,string MachineName,string Status,DateTimeOffset? LastSeenUtc);
+public sealed record AuditRecord(DateTimeOffset TimestampUtc,string Action,string TerminalId,string Actor,string Reason);
+public sealed record AdminSnapshot(IReadOnlyList<TerminalRecord> Terminals,IReadOnlyList<AuditRecord> Audit);
+public sealed record ActionRequest(string Reason);
+public sealed class ClientSeatLimitException:InvalidOperationException{public ClientSeatLimitException(){}}

@@ -1,0 +1,8 @@
+namespace SELNOLIA.Core.Entities;
+
+internal class ConfiguracionBaseDatos
+{
+    public ConfiguracionBaseDatos()
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace SELNOLIA.Core.Entities;
+
+internal class DispositivoAutorizado
+{
+    public DispositivoAutorizado()
+    {
+    }
+}

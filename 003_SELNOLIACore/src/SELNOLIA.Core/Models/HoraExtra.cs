@@ -1,0 +1,42 @@
+namespace SELNOLIA.Core.Models;
+
+/// <summary>
+/// HoraExtra representa la entidad o registro administrado por la aplicación.
+/// Define los datos mínimos que las consultas, pantallas y procesos utilizan al crear, leer o actualizar esta información.
+/// Las propiedades se alinean con los campos persistidos en la base de datos.
+/// </summary>
+public class HoraExtra
+{
+    /// <summary>
+    /// HoraExtraId guarda el identificador interno del registro. Se usa para localizar y relacionar la información correcta dentro del sistema.
+    /// </summary>
+    public long HoraExtraId { get; set; }
+
+    /// <summary>
+    /// EmpleadoId guarda el identificador interno del registro. Se usa para localizar y relacionar la información correcta dentro del sistema.
+    /// </summary>
+    public int EmpleadoId { get; set; }
+
+    /// <summary>
+    /// Fecha conserva la fecha relacionada con esta funcionalidad.
+    /// Se usa para ordenar, filtrar por periodos o presentar una cronología.
+    /// </summary>
+    public DateTime Fecha { get; set; }
+
+    /// <summary>
+    /// CantidadHoras conserva el valor relacionado con esta funcionalidad.
+    /// Se usa para mostrarlo, clasificarlo, buscarlo o decidir la secuencia del proceso cuando corresponde.
+    /// </summary>
+    public decimal CantidadHoras { get; set; }
+
+    /// <summary>
+    /// MontoPorHora conserva el valor relacionado con esta funcionalidad.
+    /// Se usa para mostrarlo, clasificarlo, buscarlo o decidir la secuencia del proceso cuando corresponde.
+    /// </summary>
+    public decimal MontoPorHora { get; set; }
+
+    /// <summary>
+    /// Total representa el valor monetario registrado en la operación. Se usa en los cálculos, validaciones y documentos de la aplicación.
+    /// </summary>
+    public decimal Total => CantidadHoras * MontoPorHora;
+}

@@ -1,0 +1,3 @@
+namespace SELNOLIA.LocalClient;
+
+public sealed record RemotePermissionGrant(string Module, string Action);

@@ -1,0 +1,4 @@
+public interface IServerNetworkLicense
+{
+    SELNOLIA.Security.Licensing.LicenseGrant RequireCurrent();
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace SELNOLIA.Desktop.Controls;
+
+public partial class TopBarControl : UserControl
+{
+    public TopBarControl()
+    {
+        InitializeComponent();
+    }
+}

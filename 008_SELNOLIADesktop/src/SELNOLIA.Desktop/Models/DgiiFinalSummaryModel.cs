@@ -1,0 +1,20 @@
+namespace SELNOLIA.Desktop.Models;
+
+public sealed class DgiiFinalSummaryModel
+{
+    public int Total { get; set; }
+
+    public int Correctas { get; set; }
+
+    public int Advertencias { get; set; }
+
+    public int Criticas { get; set; }
+
+    public decimal PorcentajeDGII { get; set; }
+
+    public string EstadoGeneral { get; set; } = "Sin evaluar";
+
+    public string SiguienteAccion { get; set; } = string.Empty;
+
+    public List<DgiiFinalCheckModel> Validaciones { get; set; } = [];
+}

@@ -1,0 +1,7 @@
+using System.Windows.Controls;
+
+namespace SELNOLIA.Desktop.Navigation;
+
+internal class NavigationService
+{
+}

@@ -1,0 +1,3 @@
+namespace SELNOLIA.Desktop.Views;
+
+public enum SelnoliaMessageType { Success, Error, Warning, Info }

@@ -1,0 +1,4 @@
+namespace SELNOLIA.Desktop.Services
+{
+    public sealed record SignedLicenseData(string LicenseId, string LicenseType, int DurationDays);
+}

@@ -1,0 +1,3 @@
+using Microsoft.Data.SqlClient;
+namespace SELNOLIA.Desktop.Services;
+public enum AuditWriteStatus { Delivered, Queued, Unavailable }

@@ -1,0 +1,3 @@
+using SELNOLIA.Desktop.Views;
+namespace SELNOLIA.Desktop.Services;
+internal interface IDesktopSignOutWorkflow{LoginWindow CreateLoginAfterSignOut();}

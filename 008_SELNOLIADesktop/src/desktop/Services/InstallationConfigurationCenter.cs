@@ -1,0 +1,2 @@
+namespace SELNOLIA.Desktop.Services;
+public enum InstallationMode{Standard,Server,Client}

@@ -1,0 +1,3 @@
+namespace SELNOLIA.Desktop.Services;
+
+public sealed record SystemClockSnapshot(DateTime FechaHora, string Origen);
