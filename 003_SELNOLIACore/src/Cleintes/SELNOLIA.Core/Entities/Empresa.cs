@@ -4,7 +4,7 @@ namespace SELNOLIA.Core.Entities;
 
 public class Empresa
 {
-    public int Id { get; set; }
+    public int EmpresaId { get; set; }
     public string Nombre { get; set; } = string.Empty;
     public string RNC { get; set; } = string.Empty;
     public string Direccion { get; set; } = string.Empty;

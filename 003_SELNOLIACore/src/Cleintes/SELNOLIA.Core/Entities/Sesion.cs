@@ -1,4 +1,5 @@
 using System;
+using SELNOLIA.Core.Models;
 
 namespace SELNOLIA.Core.Entities;
 
