@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using SELNOLIA.Core.Models;
+using Empresa = SELNOLIA.Core.Entities.Empresa;
 
 namespace SELNOLIA.Data.Context;
 

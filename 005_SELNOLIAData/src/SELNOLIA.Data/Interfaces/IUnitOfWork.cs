@@ -1,4 +1,5 @@
 using SELNOLIA.Core.Models;
+using Empresa = SELNOLIA.Core.Entities.Empresa;
 
 namespace SELNOLIA.Data.Interfaces;
 
