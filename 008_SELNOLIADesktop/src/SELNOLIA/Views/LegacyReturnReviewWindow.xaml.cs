@@ -21,4 +21,20 @@ public partial class LegacyReturnReviewWindow : Window
     }
 
     private void Cancel_Click(object sender, RoutedEventArgs e) => Close();
+
+    private void Authorize_Click(object sender, RoutedEventArgs e)
+    {
+        Authorize.IsEnabled = false;
+        try
+        {
+            if (!int.TryParse(Days.Text.Trim(), out var days))
+                throw new ArgumentException("Indique el plazo en dias desde la compra.");
+            ReviewedSale = _service.AuthorizeLegacySale(_saleId, days, Partial.IsChecked == true, Conditions.Text, Reason.Text);
+            DialogResult = true;
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or UnauthorizedAccessException)
+        { SelnoliaMessageBox.Show("Revision de factura anterior", ex.Message, SelnoliaMessageType.Warning, this); }
+        catch (Exception ex) { SafeActionService.Ejecutar(() => throw new InvalidOperationException("Fallo al autorizar la factura anterior.", ex), "Devoluciones", "No fue posible registrar la revision.", "Consulte el historial antes de reintentar.", this); }
+        finally { Authorize.IsEnabled = true; }
+    }
 }
