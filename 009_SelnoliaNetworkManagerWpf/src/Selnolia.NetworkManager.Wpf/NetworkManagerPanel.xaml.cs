@@ -209,8 +209,8 @@ public partial class NetworkManagerPanel : UserControl
                 if (_closing || generation != _connectionGeneration) return;
                 if (!HasPermission()) { NotifyHostAuthorizationChanged(); return; }
                 // A terminal denied by policy must not retain old administrative data that can be marked, approved, or revoked.
-                if (update.State == ConnectionState.Denied) { _monitorStop?.Cancel(); var revoked = _client; _client = null; DisposeClientAfterMonitor(revoked, _monitorTask); ClearSnapshot(update.Detail); }
-                else if (update.State != ConnectionState.Connected) ClearSnapshot(update.Detail);
+                if (update.State == ConnectionState.AuthenticationFailed) { _monitorStop?.Cancel(); var revoked = _client; _client = null; DisposeClientAfterMonitor(revoked, _monitorTask); ClearSnapshot(update.Detail); }
+                else if (update.State != ConnectionState.Online) ClearSnapshot(update.Detail);
                 else Status.Text = update.Detail;
             });
             monitor.SnapshotReceived += snapshot => Dispatcher.InvokeAsync(() =>
