@@ -12,9 +12,9 @@ public sealed record VerifyRequest(string DeviceId, string Token);
 
 public sealed record ServerLicenseStatus(
     Guid ServerId,
-    Guid TerminalId,
+    [property: System.Text.Json.Serialization.JsonPropertyName("clientId")] Guid TerminalId,
     int MaxClients,
-    DateTimeOffset ValidUntil,
+    [property: System.Text.Json.Serialization.JsonPropertyName("expires")] DateTimeOffset ValidUntil,
     DateTimeOffset ValidFrom,
     DateTimeOffset ServerTime);
 
@@ -27,10 +27,10 @@ public sealed record SelnoliaSqlConnectionDescriptor(
     int SchemaVersion);
 
 public sealed record TerminalSqlConnection(
-    int SchemaVersion,
+    [property: System.Text.Json.Serialization.JsonPropertyName("version")] int SchemaVersion,
     Guid ServerId,
     Guid TerminalId,
-    string DataSource,
+    [property: System.Text.Json.Serialization.JsonPropertyName("server")] string DataSource,
     string Database,
     string Login,
     string Password)
