@@ -44,7 +44,7 @@ public sealed class StationBusinessClient : IDisposable, IStationDesktopChannel,
             string? previous = token; token = null; Identity = null;
             if (previous != null)
             {
-                var logout = await transport.SendAsync(new HostRequest("Logout", token: previous), cancellation).ConfigureAwait(false);
+                var logout = await transport.SendAsync(new HostRequest("Logout", Token: previous), cancellation).ConfigureAwait(false);
                 if (logout.Code != "OK" || logout.DesktopTarget != null || logout.Profile != null || logout.Permissions != null || logout.Token != null ||
                     logout.Rows != null || logout.Cash != null || logout.Sales != null || logout.Identity != null) throw new InvalidDataException("Respuesta de cierre de sesion no valida.");
             }
@@ -74,7 +74,7 @@ public sealed class StationBusinessClient : IDisposable, IStationDesktopChannel,
         try
         {
             RequireSession();
-            var reply = await transport.SendAsync(new HostRequest(operation, token: token), cancellation).ConfigureAwait(false);
+            var reply = await transport.SendAsync(new HostRequest(operation, Token: token), cancellation).ConfigureAwait(false);
             RequireAvailable();
             if (reply.Code != "OK" || reply.DesktopTarget != null || reply.Profile is null || Identity is null || reply.Token != null ||
                 reply.Identity != null || reply.Permissions != null || reply.Rows != null || reply.Cash != null || reply.Sales != null)
@@ -92,7 +92,7 @@ public sealed class StationBusinessClient : IDisposable, IStationDesktopChannel,
         try
         {
             RequireSession();
-            var reply = await transport.SendAsync(new HostRequest("OwnPermissions", token: token), cancellation).ConfigureAwait(false);
+            var reply = await transport.SendAsync(new HostRequest("OwnPermissions", Token: token), cancellation).ConfigureAwait(false);
             RequireAvailable();
             if (reply.Code != "OK" || reply.DesktopTarget != null || reply.Profile != null || reply.Permissions is not { Count: <= 2048 } ||
                 reply.Token != null || reply.Identity != null || reply.Rows != null || reply.Cash != null || reply.Sales != null ||
@@ -130,7 +130,7 @@ public sealed class StationBusinessClient : IDisposable, IStationDesktopChannel,
         try
         {
             RequireSession();
-            var reply = await transport.SendAsync(new HostRequest("Cash", token: token) { Cash = command }, cancellation).ConfigureAwait(false);
+            var reply = await transport.SendAsync(new HostRequest("Cash", Token: token) { Cash = command }, cancellation).ConfigureAwait(false);
             RequireAvailable();
             if (reply.Code != "OK" || reply.DesktopTarget != null || reply.Profile != null || reply.Permissions != null || reply.Token != null ||
                 reply.Rows != null || reply.Sales != null || reply.Identity != null || (command.Kind != "Read" && reply.Cash is null))
@@ -160,7 +160,7 @@ public sealed class StationBusinessClient : IDisposable, IStationDesktopChannel,
         try
         {
             RequireSession();
-            var reply = await transport.SendAsync(new HostRequest("InventoryChange", token: token) { InventoryChange = command }, cancellation).ConfigureAwait(false);
+            var reply = await transport.SendAsync(new HostRequest("InventoryChange", Token: token) { InventoryChange = command }, cancellation).ConfigureAwait(false);
             RequireAvailable();
             if (reply.Code != "OK" || reply.InventoryChange is null || reply.Token != null || reply.Rows != null || reply.Cash != null ||
                 reply.Sales != null || reply.Identity != null || reply.Profile != null || reply.Permissions != null || reply.DesktopTarget != null || Identity is null)
@@ -179,7 +179,7 @@ public sealed class StationBusinessClient : IDisposable, IStationDesktopChannel,
             RequireAvailable();
             string? current = token; token = null; Identity = null;
             if (current is null) return;
-            var reply = await transport.SendAsync(new HostRequest("Logout", token: current), cancellation).ConfigureAwait(false);
+            var reply = await transport.SendAsync(new HostRequest("Logout", Token: current), cancellation).ConfigureAwait(false);
             if (reply.Code != "OK" || reply.DesktopTarget != null || reply.Profile != null || reply.Permissions != null || reply.Token != null ||
                 reply.Rows != null || reply.Cash != null || reply.Sales != null || reply.Identity != null)
                 throw new InvalidDataException("Respuesta de cierre de sesion no valida.");
@@ -195,7 +195,7 @@ public sealed class StationBusinessClient : IDisposable, IStationDesktopChannel,
         try
         {
             RequireSession();
-            var reply = await transport.SendAsync(new HostRequest("SalesRead", token: token) { Sales = query }, cancellation).ConfigureAwait(false);
+            var reply = await transport.SendAsync(new HostRequest("SalesRead", Token: token) { Sales = query }, cancellation).ConfigureAwait(false);
             RequireAvailable();
             if (reply.Code != "OK" || reply.DesktopTarget != null || reply.Profile != null || reply.Permissions != null || reply.Sales is null || reply.Token != null ||
                 reply.Rows != null || reply.Cash != null || reply.Identity != null)
