@@ -178,7 +178,7 @@ public class DgiiFiscalConfigurationService
         }
 
         RequireFiscalControl(connection, operation, generation, expectedUser, expectedBranch);
-        SELNOLIA.Security.SecurityAuthorization.RecordChange(
+        SecurityAuthorization.RecordChange(
             connection, operation, "FacturacionElectronica", "Configurar", "Configuracion",
             $"Datos fiscales documentales actualizados. Modo: {ambiente}. Certificado: {certificateThumbprint}. Referencia: {certificadoRuta.Trim()}.");
         operation.Commit();

@@ -23,7 +23,7 @@ internal sealed record DirectSqlWorkspaceScope(
         return FromVerifiedIdentity(
             SessionService.UsuarioId,
             SessionService.SucursalId,
-            CurrentSessionService.Empresa,
+            SessionService.Empresa,
             DatabaseService.ObtenerConnectionStringConfigurado());
     }
     internal static DirectSqlWorkspaceScope FromVerifiedIdentity(

@@ -40,7 +40,7 @@ public partial class NuevaCompraPage : Page
                 "No fue posible buscar el producto.",
                 "Revise el codigo o el nombre.",
                 Window.GetWindow(this)),
-            focusOnLoad: true);
+            initialFocus: true);
         TxtProductoId.TextChanged += (_, _) =>
         {
             TxtProducto.Clear();
