@@ -1,0 +1,1 @@
+public sealed class ServerLicenseUnavailableException(string message, Exception? inner = null) : Exception(message, inner);
