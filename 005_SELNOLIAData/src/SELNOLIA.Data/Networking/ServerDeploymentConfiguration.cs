@@ -20,7 +20,8 @@ public static class ServerDeploymentConfiguration
             throw new PlatformNotSupportedException("Deployment secrets require Windows DPAPI.");
         if (!Guid.TryParse(options.ServerId, out var serverId) || serverId == Guid.Empty ||
             string.IsNullOrWhiteSpace(options.ServerName) || string.IsNullOrEmpty(options.PairingPassword) ||
-            string.IsNullOrEmpty(options.AdminApiKey) || string.IsNullOrWhiteSpace(certificatePath) || !File.Exists(certificatePath))
+            string.IsNullOrEmpty(options.AdminApiKey) || string.IsNullOrEmpty(certificatePassword) ||
+            string.IsNullOrWhiteSpace(certificatePath) || !File.Exists(certificatePath))
             throw new ArgumentException("Server identity, secrets and certificate are required.");
         var root = Path.GetFullPath(directory ?? ServiceDirectory);
         var settingsPath = Path.Combine(root, "server-settings.json");
@@ -48,7 +49,7 @@ public static class ServerDeploymentConfiguration
         {
             options.PairingPassword,
             options.AdminApiKey,
-            CertificatePassword = certificatePassword ?? ""
+            CertificatePassword = certificatePassword
         });
         try
         {
