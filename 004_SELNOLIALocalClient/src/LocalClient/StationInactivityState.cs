@@ -46,5 +46,6 @@ public sealed class StationInactivityState
         if(!authorized){Lock();return;}
         lastActivity=lastObservation;Remaining=StationSessionPolicy.IdleTimeout;Phase=StationIdlePhase.Active;
     }
+    public void MarkRenewed(){if(BeginRenewal())CompleteRenewal(true);}
     public void Lock()=>(Phase,Remaining)=(StationIdlePhase.Locked,TimeSpan.Zero);
 }

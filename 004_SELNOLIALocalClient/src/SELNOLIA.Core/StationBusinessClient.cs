@@ -17,6 +17,7 @@ public sealed class StationBusinessClient : IDisposable, IStationDesktopChannel,
     private IDisposable? ownedIdentity;
     private X509Certificate2? ownedCertificate;
     public RemoteSessionIdentity? Identity { get; private set; }
+    public IReadOnlyList<RemotePermissionGrant> Permissions { get; private set; } = [];
     public Guid? ServerId { get; private set; }
     public Guid? StationId { get; private set; }
     public StationBusinessClient(StationTlsClient transport) => this.transport = transport ?? throw new ArgumentNullException(nameof(transport));
@@ -41,7 +42,7 @@ public sealed class StationBusinessClient : IDisposable, IStationDesktopChannel,
         try
         {
             RequireAvailable();
-            string? previous = token; token = null; Identity = null;
+            string? previous = token; token = null; Identity = null; Permissions = [];
             if (previous != null)
             {
                 var logout = await transport.SendAsync(new HostRequest("Logout", Token: previous), cancellation).ConfigureAwait(false);
@@ -98,7 +99,7 @@ public sealed class StationBusinessClient : IDisposable, IStationDesktopChannel,
                 reply.Token != null || reply.Identity != null || reply.Rows != null || reply.Cash != null || reply.Sales != null ||
                 reply.Permissions.Any(p => p is null || string.IsNullOrWhiteSpace(p.Module) || p.Module.Length > 100 || string.IsNullOrWhiteSpace(p.Action) || p.Action.Length > 100))
                 throw new InvalidDataException("Invalid own permission snapshot.");
-            return reply.Permissions;
+            return Permissions = reply.Permissions;
         }
         catch { Dispose(); throw; }
         finally { session.Release(); }
@@ -177,7 +178,7 @@ public sealed class StationBusinessClient : IDisposable, IStationDesktopChannel,
         try
         {
             RequireAvailable();
-            string? current = token; token = null; Identity = null;
+            string? current = token; token = null; Identity = null; Permissions = [];
             if (current is null) return;
             var reply = await transport.SendAsync(new HostRequest("Logout", Token: current), cancellation).ConfigureAwait(false);
             if (reply.Code != "OK" || reply.DesktopTarget != null || reply.Profile != null || reply.Permissions != null || reply.Token != null ||
@@ -206,6 +207,27 @@ public sealed class StationBusinessClient : IDisposable, IStationDesktopChannel,
         catch { Dispose(); throw; }
         finally { session.Release(); }
     }
+    public Task<SalesReadResult> ReadSalesAsync(string filter, int pageSize, int offset, CancellationToken cancellation) =>
+        ReadSalesAsync(new SalesReadQuery("Search", filter, pageSize > 0 ? offset / pageSize + 1 : 0, pageSize), cancellation);
+    public async Task<StationSaleDetail> GetSaleAsync(long saleId, int page, int pageSize, CancellationToken cancellation)
+    {
+        var result = await ReadSalesAsync(new SalesReadQuery("Detail", "", page, pageSize, saleId), cancellation).ConfigureAwait(false);
+        return new StationSaleDetail(true, new StationSaleLines(page, result.HasMore, result.Lines));
+    }
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    public static Task<StationBusinessClient> CreateForActiveSessionAsync(StationConnectionSettings settings, CancellationToken cancellation)
+    {
+        IntermediateServiceFeature.RequireEnabled();
+        ArgumentNullException.ThrowIfNull(settings);
+        return ConnectInstalledAsync(new ServerEndpoint(ServerEndpoint.Parse(settings.EnrollmentEndpoint).Host, 41729), settings.ServerId, settings.StationId, cancellation);
+    }
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    public static Task<StationBusinessClient> CreateFromInteractiveAuthenticationAsync(StationConnectionSettings settings, string protectedHandoff, CancellationToken cancellation)
+    {
+        IntermediateServiceFeature.RequireEnabled();
+        // No station authentication handoff is defined by this version of the host protocol.
+        throw new ProtocolException("El inicio de sesion delegado de la estacion no esta disponible en esta version.");
+    }
     private void RequireAvailable()
     {
         ObjectDisposedException.ThrowIf(Volatile.Read(ref disposed) != 0, this);
@@ -217,7 +239,7 @@ public sealed class StationBusinessClient : IDisposable, IStationDesktopChannel,
     }
     public void Dispose()
     {
-        if (Interlocked.Exchange(ref disposed, 1) != 0) return; token = null; Identity = null;
+        if (Interlocked.Exchange(ref disposed, 1) != 0) return; token = null; Identity = null; Permissions = [];
         try { transport.Dispose(); } finally { try { ownedCertificate?.Dispose(); } finally { ownedIdentity?.Dispose(); } }
     }
 }

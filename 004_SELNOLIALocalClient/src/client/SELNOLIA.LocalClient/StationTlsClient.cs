@@ -34,10 +34,12 @@ public static class StationTlsPolicy {
         CustomTrustStore={publicAuthority},ApplicationPolicy={new System.Security.Cryptography.Oid(applicationOid)}};
 }
 public sealed record StationWorkspaceScope(Guid ServerId,Guid StationId,RemoteSessionIdentity Identity,string? BusinessScope=null) {
+    public StationWorkspaceScope(StationBusinessClient client):this(Capture(client)){}
     public static StationWorkspaceScope Capture(StationBusinessClient client){
         if(client.ServerId is not {} server||client.StationId is not {} station||client.Identity is not {UserId:>0,CompanyId:>0,BranchId:>0} identity)
             throw new UnauthorizedAccessException("Authenticated workspace scope required.");
         return new StationWorkspaceScope(server,station,identity);
     }
     public void RequireMatch(StationWorkspaceScope other){if(this!=other)throw new UnauthorizedAccessException("Workspace belongs to another station, account or scope.");}
+    public StationBusinessClient RequireMatch(StationBusinessClient? client){RequireMatch(Capture(client??throw new UnauthorizedAccessException("Workspace is not authenticated.")));return client;}
 }
