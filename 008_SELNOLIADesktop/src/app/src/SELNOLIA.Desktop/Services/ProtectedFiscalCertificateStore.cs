@@ -185,3 +185,5 @@ internal static class ProtectedFiscalCertificateStore
     }
     private static bool Hash(string? value) => value?.Length == 64 && value.All(c => c is >= '0' and <= '9' or >= 'A' and <= 'F');
 }
+internal sealed record FiscalCertificateStoreContext(int CompanyId, string ScopeHash, string OwnerSid, string BusinessTaxId);
+internal sealed record FiscalCertificateReceipt(string Reference, string Subject, string Thumbprint, DateTime Expires);
