@@ -90,11 +90,11 @@ public sealed class StationInactivityController : IDisposable
     {
         if(disposed) return;
         state.Tick();
-        if(state.Phase==StationIdlePhase.Suspended)
+        if(state.Phase==StationIdlePhase.Locked)
         {
             Suspend(); return;
         }
-        if(state.Phase!=StationIdlePhase.WarningVisible && warning==null) return;
+        if(state.Phase!=StationIdlePhase.Warning && warning==null) return;
         if(warning==null)
         {
             Window[] windows=Application.Current.Windows.Cast<Window>()
