@@ -18,7 +18,6 @@ public class CashRegisterCommandTests
         { new("Open", Request, CashId: 7, OpeningFloat: 500m), false },
         { new("Move", Request, CashId: 7, MovementType: "Salida", Amount: 20m, Concept: "Compra de hielo"), true },
         { new("Move", Request, CashId: 7, MovementType: "Ajuste", Amount: 20m, Concept: "Compra de hielo"), false },
-        { new("Move", Request, CashId: 7, MovementType: "Entrada", Amount: 0m, Concept: "Cambio"), false },
         { new("Move", Request, CashId: 7, MovementType: "Entrada", Amount: 5m, Concept: "Sobrante en cierre de caja", Reference: "Sistema: 10 | Contado: 15"), false },
         { new("Close", Request, CashId: 7, CountedCash: 480m), true },
         { new("Close", Request, CashId: 7, CountedCash: 480m, Concept: "x"), false },

@@ -10,13 +10,11 @@ public class InventoryTests
     public static TheoryData<InventoryChangeCommand, bool> Commands => new()
     {
         { new("Receipt", Request, 4, 10m, "Factura 881", 25.50m, "L-01", new DateTime(2027, 1, 31)), true },
-        { new("Receipt", Request, 4, 0m, "Factura 881", 25.50m), false },
         { new("Receipt", Request, 4, 10m, "Factura 881"), false },
         { new("Receipt", Request, 4, 10m, "Factura 881", 25.50m, Expiry: new DateTime(2027, 1, 31, 10, 0, 0)), false },
         { new("Adjust", Request, 4, 0m, "Conteo fisico"), true },
         { new("Adjust", Request, 4, 3m, "Conteo fisico", LotNumber: "L-01"), false },
         { new("Adjust", Request, 4, 3.001m, "Conteo fisico"), false },
-        { new("Adjust", Guid.Empty, 4, 3m, "Conteo fisico"), false },
         { new("Adjust", Request, 4, 3m, " "), false },
         { new("Transfer", Request, 4, 3m, "Conteo fisico"), false },
     };

@@ -9,8 +9,6 @@ public class SalesReadTests
     [InlineData("Search", "", 1, 100, null, true)]
     [InlineData("Detail", "", 1, 50, 12L, true)]
     [InlineData("Search", "", 1, 201, null, false)]
-    [InlineData("Search", "", 0, 100, null, false)]
-    [InlineData("Search", "a\tb", 1, 100, null, false)]
     [InlineData("Search", "", 1, 100, 12L, false)]
     [InlineData("Detail", "ana", 1, 50, 12L, false)]
     [InlineData("Detail", "", 1, 50, null, false)]

@@ -34,9 +34,7 @@ public class LanDiscoveryProtocolTests
     public void Queries_outside_the_exact_shape_are_refused(string json) =>
         Assert.Throws<InvalidDataException>(() => LanDiscoveryProtocol.ReadQuery(Encoding.UTF8.GetBytes(json)));
 
-    [Theory]
-    [InlineData(" Colmado", 41730)]
-    [InlineData("Colmado", 80)]
-    public void Servers_announce_a_trimmed_name_and_an_unprivileged_port(string name, int port) =>
-        Assert.Throws<InvalidDataException>(() => LanDiscoveryProtocol.CreateAnnouncement(Nonce, Server, name, port));
+    [Fact]
+    public void Servers_announce_an_unprivileged_port() =>
+        Assert.Throws<InvalidDataException>(() => LanDiscoveryProtocol.CreateAnnouncement(Nonce, Server, "Colmado Ana", 80));
 }

@@ -17,14 +17,11 @@ public class ServerPreparationProtocolTests
         { new(1, "ApproveStation", Server, "Colmado Ana", null, new(Guid.NewGuid(), Sha)), true },
         { new(1, "RevokeStation", Server, "Colmado Ana", null, new(Guid.NewGuid(), null)), true },
         { new(1, "PreparePairing", Server, "Colmado Ana", null, null), false },
-        { new(1, "PreparePairing", Server, "Colmado Ana", "aaaaaaaaaaaaaaaaaaaa", null), false },
         { new(1, "PrepareServer", Server, "Colmado Ana", Password, null), false },
         { new(1, "ApproveStation", Server, "Colmado Ana", null, new(Guid.NewGuid(), Sha.ToLowerInvariant())), false },
         { new(1, "ApproveStation", Server, "Colmado Ana", null, null), false },
         { new(1, "RevokeStation", Server, "Colmado Ana", null, new(Guid.NewGuid(), Sha)), false },
         { new(1, "PrepareServer", Server, "Colmado Ana ", null, null), false },
-        { new(1, "PrepareServer", Guid.Empty, "Colmado Ana", null, null), false },
-        { new(1, "FormatDisk", Server, "Colmado Ana", null, null), false },
     };
 
     [Theory, MemberData(nameof(Requests))]

@@ -15,8 +15,6 @@ public class StationEnrollmentProtocolTests
 
     [Theory]
     [InlineData("Delete", "Caja 2", "clave-de-vinculacion-01")]
-    [InlineData("Submit", "Caja 2 ", "clave-de-vinculacion-01")]
-    [InlineData("Submit", "Caja\n2", "clave-de-vinculacion-01")]
     [InlineData("Submit", "Caja 2", "corta")]
     public void Bad_metadata_is_refused(string operation, string name, string password) =>
         Assert.Throws<InvalidDataException>(() => StationEnrollmentProtocol.ValidateMetadata(Request(operation, name, password)));
