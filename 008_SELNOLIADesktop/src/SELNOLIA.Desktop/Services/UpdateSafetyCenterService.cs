@@ -121,7 +121,7 @@ public sealed class UpdateSafetyCenterService
         {
             var directory = RuntimePathService.EnsureBackupsDirectory();
             var último = new DirectoryInfo(directory)
-                .EnumerateFiles("*.*", SearchOption.TopDirectoryOnly)
+                .EnumerateFiles("*.*", SearchOption.AllDirectories)
                 .OrderByDescending(x => x.LastWriteTime)
                 .FirstOrDefault();
 
