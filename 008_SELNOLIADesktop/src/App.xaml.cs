@@ -5,12 +5,12 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
-using SELNOLIA.Desktop.Repositories;
 using SELNOLIA.Desktop.Services;
 using SELNOLIA.Desktop.Views;
 using SELNOLIA.Core;
 using SELNOLIA.Data.Context;
 using SELNOLIA.Data.Networking;
+using Selnolia.AutoNet.Agent;
 
 namespace SELNOLIA.Desktop
 {
@@ -330,7 +330,7 @@ namespace SELNOLIA.Desktop
                 {
                     new DatabaseInitializerService().EnsureInitialized(
                         connectionString,
-                        permitirRecuperacionLocal: !DatabaseService.TieneConnectionStringConfiguradoExplicito());
+                        allowCreateDatabase: !DatabaseService.TieneConnectionStringConfiguradoExplicito());
                     new DatabaseMigrationService().AplicarActualizacionesPendientes(connectionString);
                 }
             }
@@ -392,7 +392,7 @@ namespace SELNOLIA.Desktop
                         "No fue posible abrir la base de datos configurada.",
                         "SELNOLIA intentó recuperar la conexión automáticamente en LocalDB y SQL Express, pero no encontró una base válida. Presione Diagnóstico y envíe el resultado a soporte.",
                         incidentId,
-                        diagnostico: diagnostic);
+                        diagnosticDetails: diagnostic);
                     Shutdown();
                     return;
                 }

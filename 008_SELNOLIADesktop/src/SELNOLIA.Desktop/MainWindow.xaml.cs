@@ -1109,7 +1109,7 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            if (result == DesktopAccessResult.Allowed)
+            if (result == DesktopAccessResult.Continue)
             {
                 _licenseTimer.Start();
                 return;

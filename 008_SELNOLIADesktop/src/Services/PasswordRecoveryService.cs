@@ -198,7 +198,7 @@ VALUES
         catch (SqlException exception) when (exception.Number == 51193)
         { return new PasswordRecoveryResult(false, "Se alcanzo el limite de solicitudes de soporte para esta cuenta. Espere antes de generar otra."); }
         RegistrarExito(connection, clave);
-        return new PasswordRecoveryResult(true, "Solicitud creada. Copie este código y envíelo al soporte autorizado de Soporte Ejemplo para recibir un código de soporte.", CodigoSoporte: request);
+        return new PasswordRecoveryResult(true, "Solicitud creada. Copie este código y envíelo al soporte autorizado de Soporte Ejemplo para recibir un código de soporte.", CodigoSolicitud: request);
     }
     public PasswordRecoveryResult RestablecerPassword(string usuarioOCorreo, string codigo, string nuevaPassword)
     {

@@ -14,5 +14,9 @@ public sealed record SeasonalLoginTheme(
     string DecorativeForeground,
     string ArtworkFileName)
 {
+    // Nombres que usa SeasonalLoginThemeService al crear cada tema.
+    public SeasonalLoginTheme(string key, string nameKey, string background, string backgroundSecondary, string panel, string panelSecondary, string primary, string primaryDark, string accent, string accentText, string muted, string artworkFileName, bool named = true)
+        : this(key, nameKey, background, backgroundSecondary, panel, panelSecondary, primary, primaryDark, accent, accentText, muted, artworkFileName) { }
+
     public bool IsOriginal => Key.Equals("original", StringComparison.OrdinalIgnoreCase);
 }

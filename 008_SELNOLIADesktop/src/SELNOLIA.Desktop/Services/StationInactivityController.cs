@@ -115,7 +115,7 @@ public sealed class StationInactivityController : IDisposable
     private async Task RenewAsync()
     {
         var token=lifetime.Token;
-        warning?.MarkBusy();
+        warning?.SetRenewing(true);
         bool ok;
         try { ok=await renew(token); }
         catch(OperationCanceledException) { return; }

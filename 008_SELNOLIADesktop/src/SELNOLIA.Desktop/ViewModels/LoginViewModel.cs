@@ -50,6 +50,9 @@ namespace SELNOLIA.Desktop.ViewModels
             VerificarSistema();
         }
 
+        public bool PuedeIniciarSesion(string password) =>
+            !string.IsNullOrWhiteSpace(Usuario) && !string.IsNullOrWhiteSpace(password);
+
         private void VerificarSistema()
         {
             EstadoSql = _databaseService.ObtenerEstadoConexion();
