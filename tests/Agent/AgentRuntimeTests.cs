@@ -1,5 +1,4 @@
 using System.Net;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -10,30 +9,17 @@ using Xunit;
 namespace Selnolia.Tests.Agent;
 
 /// <summary>A loopback HTTPS server answering like 007's /api/autonet endpoints. Its self-signed
-/// certificate is trusted through the current user's root store for the tests' lifetime, so the agent
+/// certificate is LoopbackHttps's, trusted through the current user's root store for the run, so the agent
 /// validates it the way it validates any server (on Linux that store is .NET's own).</summary>
 public sealed class LoopbackAutoNetServer : IAsyncLifetime
 {
     public const string ServerId = "6f1c2a57-3d7e-4b8a-9c51-2e0d4f6a8b13";
-    private readonly X509Certificate2 certificate = Create();
+    private readonly X509Certificate2 certificate = Selnolia.Tests.NetworkManager.LoopbackHttps.TrustedCertificate;
     private WebApplication? app;
     public string Origin { get; private set; } = "";
 
-    private static X509Certificate2 Create()
-    {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256);
-        var names = new SubjectAlternativeNameBuilder();
-        names.AddDnsName("localhost");
-        request.CertificateExtensions.Add(names.Build());
-        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
-        using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddHours(1));
-        return X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pkcs12), null);
-    }
-
     public async Task InitializeAsync()
     {
-        using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser)) { root.Open(OpenFlags.ReadWrite); root.Add(certificate); }
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 0, l => l.UseHttps(certificate)));
         app = builder.Build();
@@ -54,8 +40,6 @@ public sealed class LoopbackAutoNetServer : IAsyncLifetime
     public async Task DisposeAsync()
     {
         if (app is not null) await app.DisposeAsync();
-        using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser)) { root.Open(OpenFlags.ReadWrite); root.Remove(certificate); }
-        certificate.Dispose();
     }
 }
 

@@ -9,10 +9,11 @@ namespace Selnolia.Tests.NetworkManager;
 
 /// <summary>Test HTTPS listener on 127.0.0.1 with a self-signed localhost certificate, trusted in the
 /// current user's Root store while it lives. Answers each request with Respond("GET /path").</summary>
-sealed class LoopbackHttps : IDisposable
+public sealed class LoopbackHttps : IDisposable
 {
     readonly TcpListener _listener = new(IPAddress.Loopback, 0);
     static readonly Lazy<X509Certificate2> Certificate = new(CreateTrusted);
+    public static X509Certificate2 TrustedCertificate => Certificate.Value;
     public Func<string, (int Status, string Json)> Respond = _ => (404, "{}");
     public string Origin => $"https://localhost:{((IPEndPoint)_listener.LocalEndpoint).Port}/";
 
