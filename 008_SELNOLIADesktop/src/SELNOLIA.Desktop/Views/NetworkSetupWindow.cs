@@ -911,6 +911,34 @@ public partial class NetworkSetupWindow : Window, IComponentConnector
             ". Identidad y vinculacion pendientes; aun no se enviaron credenciales.";
     }
 
+    private void ImportTrust_Click(object sender, RoutedEventArgs e)
+    {
+        if (closed || preparation is not null || search is not null) return;
+        var dialog = new Microsoft.Win32.OpenFileDialog
+        {
+            Filter = "Confianza inicial del servidor (*.json)|*.json|Todos los archivos (*.*)|*.*",
+            CheckFileExists = true
+        };
+        if (dialog.ShowDialog(this) != true) return;
+        try
+        {
+            var file = new FileInfo(dialog.FileName);
+            if (file.Length is < 1 or > ServerTrustBundle.MaximumBytes)
+                throw new InvalidDataException("Invalid trust bundle size.");
+            var trusted = TrustedServerAuthority.Import(File.ReadAllBytes(file.FullName));
+            TrustedServerId.Text = trusted.Bundle.ServerId.ToString("N");
+            PreparationState.Text =
+                $"Confianza inicial importada: {trusted.Bundle.BusinessName}.\nHuella: {trusted.Bundle.AuthoritySha256}\nCompruebe la huella con el administrador del servidor. Vinculacion pendiente; aun no se enviaron credenciales.";
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or
+            ArgumentException or JsonException or System.Security.Cryptography.CryptographicException)
+        {
+            PreparationState.Text = ex is UnauthorizedAccessException
+                ? "Ya existe otra confianza instalada para ese servidor; no se reemplazo."
+                : "El archivo no es una confianza inicial valida. No se instalo ninguna confianza.";
+        }
+    }
+
     private void UseAddress_Click(object sender, RoutedEventArgs e)
     {
         try

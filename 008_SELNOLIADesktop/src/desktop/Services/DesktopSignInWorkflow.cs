@@ -1,5 +1,4 @@
 using System.Windows;
-using SELNOLIA.Core.Services;
 using SELNOLIA.Desktop.Models;
 using SELNOLIA.Desktop.Views;
 namespace SELNOLIA.Desktop.Services;

@@ -131,6 +131,6 @@ WHERE ComisionVentaId = @ComisionVentaId;", connection);
             modulo: "Comisiones",
             accion: estado,
             detalle: $"Comisión #{comisionVentaId} marcada como {estado}.",
-            referencia: comisionVentaId.ToString());
+            entidadId: comisionVentaId.ToString());
     }
 }

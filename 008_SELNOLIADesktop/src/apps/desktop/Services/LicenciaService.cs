@@ -1,5 +1,6 @@
 using SELNOLIA.Desktop.Models;
 using Microsoft.Data.SqlClient;
+using SELNOLIA.Security.Licensing;
 
 namespace SELNOLIA.Desktop.Services;
 

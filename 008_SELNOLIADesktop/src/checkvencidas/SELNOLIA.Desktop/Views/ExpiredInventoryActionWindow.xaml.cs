@@ -4,7 +4,6 @@ using System.Windows;
 
 using SELNOLIA.Desktop.Models;
 using SELNOLIA.Desktop.Services;
-using SELNOLIA.Desktop.Views.Dialogs;
 
 namespace SELNOLIA.Desktop.Views
 {

@@ -7,7 +7,6 @@ using System.Windows;
 using Microsoft.Win32;
 using SELNOLIA.Desktop.Models;
 using SELNOLIA.Desktop.Services;
-using SELNOLIA.Desktop.Views.Dialogs;
 
 namespace SELNOLIA.Desktop.Views
 {

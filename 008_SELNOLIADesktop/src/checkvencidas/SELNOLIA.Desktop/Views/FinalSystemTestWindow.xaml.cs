@@ -3,7 +3,6 @@ using System.Windows;
 using System.Collections.Generic;
 using SELNOLIA.Desktop.Models;
 using SELNOLIA.Desktop.Services;
-using SELNOLIA.Desktop.Views.Dialogs;
 
 namespace SELNOLIA.Desktop.Views
 {
