@@ -35,10 +35,10 @@ namespace SELNOLIA.Desktop.Pages
                 CargarAsistencias(
                     TxtBuscar.Text.Trim());
             },
-                title: "Asistencias",
-                defaultMessage:
+                modulo: "Asistencias",
+                tituloError:
                     "No fue posible buscar asistencias.",
-                hint:
+                mensajeUsuario:
                     "Verifique el criterio de búsqueda e intente nuevamente.",
                 owner: System.Windows.Window.GetWindow(this));
             }
@@ -53,10 +53,10 @@ namespace SELNOLIA.Desktop.Pages
 
                 CargarAsistencias();
             },
-                title: "Asistencias",
-                defaultMessage:
+                modulo: "Asistencias",
+                tituloError:
                     "No fue posible refrescar asistencias.",
-                hint:
+                mensajeUsuario:
                     "Intente nuevamente en unos segundos.",
                 owner: System.Windows.Window.GetWindow(this));
             }

@@ -397,8 +397,8 @@ namespace SELNOLIA.Desktop.Pages
                 }
             },
             modulo: "Usuarios",
-            mensaje: "No fue posible cambiar la contraseña del usuario.",
-            accionRecomendada: "Verifique que el usuario esté activo y que la contraseña cumpla las reglas de seguridad.",
+            tituloError: "No fue posible cambiar la contraseña del usuario.",
+            mensajeUsuario: "Verifique que el usuario esté activo y que la contraseña cumpla las reglas de seguridad.",
             owner: Window.GetWindow(this));
         }
 

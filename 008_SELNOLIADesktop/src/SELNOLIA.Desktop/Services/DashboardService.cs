@@ -324,20 +324,20 @@ ORDER BY s.Nombre;", connection);
         return sucursales;
     }
 
-    public List<ProductSalesStatModel> ObtenerProductosVendidos(bool masVendidos, int? sucursalId = null)
+    public List<ProductSalesStatModel> ObtenerProductosVendidos(bool soloMasVendidos = true, int? sucursalId = null, bool soloHoy = false)
     {
         var productos = new List<ProductSalesStatModel>();
 
         using var connection = new SqlConnection(_databaseService.ObtenerConnectionString());
         connection.Open();
 
-        var direction = masVendidos ? "DESC" : "ASC";
+        var direction = soloMasVendidos ? "DESC" : "ASC";
         var query = @"SELECT TOP 7 p.Nombre, SUM(vd.Cantidad) Cantidad, SUM(vd.TotalLinea) Ingreso
 FROM VentaDetalles vd
 INNER JOIN Ventas v ON v.VentaId = vd.VentaId
 INNER JOIN Productos p ON p.ProductoId = vd.ProductoId
 WHERE v.Estado <> 'Anulada'
-  AND v.Fecha >= DATEADD(day, -30, GETDATE())
+  AND v.Fecha >= " + (soloHoy ? "CAST(GETDATE() AS date)" : "DATEADD(day, -30, GETDATE())") + @"
   AND (@SucursalId IS NULL OR v.SucursalId = @SucursalId)
 GROUP BY p.ProductoId, p.Nombre
 ORDER BY SUM(vd.Cantidad) " + direction + ", p.Nombre;";

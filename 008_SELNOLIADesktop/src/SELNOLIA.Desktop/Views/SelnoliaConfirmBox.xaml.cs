@@ -11,6 +11,7 @@ namespace SELNOLIA.Desktop.Views;
 public partial class SelnoliaConfirmBox : Window
 {
     private bool _vistaActualizacion;
+    private bool _negativoPrimero;
 
     public bool Confirmado { get; private set; }
     public void MostrarPresentacionActualizacion()
@@ -45,10 +46,13 @@ public partial class SelnoliaConfirmBox : Window
         SelnoliaMessageType tipo = SelnoliaMessageType.Warning,
         string textoSi = "Sí",
         string textoNo = "No",
-        bool permitirCancelar = true)
+        bool permitirCancelar = true,
+        bool isDangerousConfirmation = false)
     {
         InitializeComponent();
         ConfigurarTamanoAdaptable();
+        _negativoPrimero = isDangerousConfirmation && permitirCancelar;
+        if (_negativoPrimero) Loaded += (_, _) => BtnNo.Focus();
 
         TxtTitulo.Text = TextEncodingRepairService.Fix(titulo);
         TxtMensaje.Text = TextEncodingRepairService.Fix(mensaje);
@@ -176,7 +180,7 @@ public partial class SelnoliaConfirmBox : Window
             return;
         }
 
-        if (e.Key == Key.Enter)
+        if (e.Key == Key.Enter && !_negativoPrimero)
         {
             Confirmado = true;
             DialogResult = true;
@@ -206,9 +210,10 @@ public partial class SelnoliaConfirmBox : Window
         Window? owner = null,
         string textoSi = "Si",
         string textoNo = "No",
-        bool permitirCancelar = true)
+        bool permitirCancelar = true,
+        bool negativeFirst = false)
     {
-        var ventana = new SelnoliaConfirmBox(titulo, mensaje, tipo, textoSi, textoNo, permitirCancelar);
+        var ventana = new SelnoliaConfirmBox(titulo, mensaje, tipo, textoSi, textoNo, permitirCancelar, negativeFirst);
 
         if (owner != null)
         {

@@ -82,9 +82,9 @@ namespace SELNOLIA.Desktop.Pages
 
                     _sucursalesCargadas = true;
                 },
-                operation: "Dashboard",
-                friendlyMessage: "No fue posible cargar las sucursales.",
-                technicalSuggestion: "Verifique que la base de datos tenga una sucursal activa.",
+                modulo: "Dashboard",
+                tituloError: "No fue posible cargar las sucursales.",
+                mensajeUsuario: "Verifique que la base de datos tenga una sucursal activa.",
                 owner: Window.GetWindow(this));
         }
 
@@ -144,9 +144,9 @@ namespace SELNOLIA.Desktop.Pages
                     ItemsRotacionCategorias.ItemsSource = rotacionCategorias;
                     TxtCategoriasTotal.Text = rotacionCategorias.Sum(x => x.Cantidad).ToString("0.##", System.Globalization.CultureInfo.CurrentCulture);
                 },
-                operation: "Dashboard",
-                friendlyMessage: "No fue posible cargar el dashboard.",
-                technicalSuggestion: "Verifique la conexión con la base de datos.",
+                modulo: "Dashboard",
+                tituloError: "No fue posible cargar el dashboard.",
+                mensajeUsuario: "Verifique la conexión con la base de datos.",
                 owner: Window.GetWindow(this));
         }
 
@@ -188,12 +188,12 @@ namespace SELNOLIA.Desktop.Pages
                     SelnoliaMessageBox.Show(
                         "Revisión general completada",
                         $"SELNOLIA revisó inventario, finanzas, nómina, licencia y comprobantes fiscales. Alertas activas: {alertas}.",
-                        alertas > 0 ? SelnoliaMessageType.Warning : SelnoliaMessageType.Information,
+                        alertas > 0 ? SelnoliaMessageType.Warning : SelnoliaMessageType.Info,
                         Window.GetWindow(this));
                 },
-                operation: "Dashboard",
-                friendlyMessage: "No fue posible ejecutar la revisión general.",
-                technicalSuggestion: "Verifique conexión SQL Server y el estado del sistema.",
+                modulo: "Dashboard",
+                tituloError: "No fue posible ejecutar la revisión general.",
+                mensajeUsuario: "Verifique conexión SQL Server y el estado del sistema.",
                 owner: Window.GetWindow(this));
         }
 
@@ -209,9 +209,9 @@ namespace SELNOLIA.Desktop.Pages
 
                     ventana.ShowDialog();
                 },
-                operation: "Asistente Gerencial",
-                friendlyMessage: "No fue posible abrir el asistente gerencial.",
-                technicalSuggestion: "Verifique que el Dashboard esté disponible.",
+                modulo: "Asistente Gerencial",
+                tituloError: "No fue posible abrir el asistente gerencial.",
+                mensajeUsuario: "Verifique que el Dashboard esté disponible.",
                 owner: Window.GetWindow(this));
         }
 
