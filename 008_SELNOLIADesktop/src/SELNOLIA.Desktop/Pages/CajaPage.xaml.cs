@@ -419,7 +419,7 @@ public partial class CajaPage : Page
 
             _preventaEnCobroId = cargada.PreventaId;
             _cotizacionEnCobroId = null;
-            _preventaVendedorUsuarioId = cargada.UsuarioId;
+            _preventaVendedorUsuarioId = cargada.VendedorUsuarioId;
             if (cargada.ClienteId.HasValue)
                 CmbCliente.SelectedValue = cargada.ClienteId.Value;
             else

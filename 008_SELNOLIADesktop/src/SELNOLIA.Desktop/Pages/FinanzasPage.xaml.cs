@@ -140,9 +140,9 @@ namespace SELNOLIA.Desktop.Pages
                     "El pago/abono fue aplicado correctamente y el saldo fue actualizado.",
                     Window.GetWindow(this));
             },
-            title: "Finanzas",
-            friendlyMessage: "No fue posible aplicar el pago o abono.",
-            suggestion: "Verifique que la cuenta siga pendiente, que el monto sea válido y que el método de pago esté activo.",
+            modulo: "Finanzas",
+            tituloError: "No fue posible aplicar el pago o abono.",
+            mensajeUsuario: "Verifique que la cuenta siga pendiente, que el monto sea válido y que el método de pago esté activo.",
             owner: Window.GetWindow(this));
         }
 
@@ -157,9 +157,9 @@ namespace SELNOLIA.Desktop.Pages
 
                 cierre.ShowDialog();
             },
-            title: "Finanzas",
-            friendlyMessage: "No fue posible abrir el cierre financiero.",
-            suggestion: "Verifique que las tablas financieras y de inventario estén actualizadas.",
+            modulo: "Finanzas",
+            tituloError: "No fue posible abrir el cierre financiero.",
+            mensajeUsuario: "Verifique que las tablas financieras y de inventario estén actualizadas.",
             owner: Window.GetWindow(this));
         }
         
@@ -191,9 +191,9 @@ namespace SELNOLIA.Desktop.Pages
                     SelnoliaMessageType.Info,
                     Window.GetWindow(this));
             },
-            title: "Finanzas",
-            friendlyMessage: "No fue posible cargar el historial financiero.",
-            suggestion: "Verifique que existan las tablas AbonosCuentasPorCobrar y PagosCuentasPorPagar.",
+            modulo: "Finanzas",
+            tituloError: "No fue posible cargar el historial financiero.",
+            mensajeUsuario: "Verifique que existan las tablas AbonosCuentasPorCobrar y PagosCuentasPorPagar.",
             owner: Window.GetWindow(this));
         }
 
@@ -257,9 +257,9 @@ WHERE x.FechaVencimiento >= CAST(GETDATE() AS date)
                     ObtenerContenidoCombo(CbFiltroTipo, "Todas"),
                     ObtenerContenidoCombo(CbFiltroEstado, "Activas"));
             },
-            title: "Finanzas",
-            friendlyMessage: "No fue posible cargar el resumen financiero.",
-            suggestion: "Verifique que la base de datos tenga las tablas de Cuentas por Cobrar, Cuentas por Pagar y movimientos financieros.",
+            modulo: "Finanzas",
+            tituloError: "No fue posible cargar el resumen financiero.",
+            mensajeUsuario: "Verifique que la base de datos tenga las tablas de Cuentas por Cobrar, Cuentas por Pagar y movimientos financieros.",
             owner: Window.GetWindow(this));
         }
 
@@ -297,9 +297,9 @@ ORDER BY Nombre;";
                     CbMetodoPago.SelectedIndex = 0;
                 }
             },
-            title: "Finanzas",
-            friendlyMessage: "No fue posible cargar los métodos de pago.",
-            suggestion: "Verifique que existan métodos de pago activos en Configuración/Base de datos.",
+            modulo: "Finanzas",
+            tituloError: "No fue posible cargar los métodos de pago.",
+            mensajeUsuario: "Verifique que existan métodos de pago activos en Configuración/Base de datos.",
             owner: Window.GetWindow(this));
         }
 
@@ -339,9 +339,9 @@ ORDER BY Nombre;";
                 TxtHistorialCuentaTitulo.Text =
                     $"Movimientos de {cuenta.Tipo} · {cuenta.Entidad} · Documento {cuenta.Documento}";
             },
-            title: "Finanzas",
-            friendlyMessage: "No fue posible cargar los movimientos de la cuenta.",
-            suggestion: "Verifique que las tablas de abonos y pagos estén actualizadas.",
+            modulo: "Finanzas",
+            tituloError: "No fue posible cargar los movimientos de la cuenta.",
+            mensajeUsuario: "Verifique que las tablas de abonos y pagos estén actualizadas.",
             owner: Window.GetWindow(this));
         }
 

@@ -284,13 +284,14 @@ namespace SELNOLIA.Desktop.Pages
                 ============================================
                 */
 
-                _ventaService.GuardarVenta(
+                _ventaService.RegistrarVentaDesdeCaja(
                     clienteId,
                     usuarioId,
                     sucursalId,
                     _items,
                     "Contado",
-                    "Efectivo");
+                    "Efectivo",
+                    new CajaService().ObtenerCajaAbierta(usuarioId, sucursalId)?.CajaId ?? 0);
 
                 long ventaId =
                     _ventaService.UltimaVentaId;

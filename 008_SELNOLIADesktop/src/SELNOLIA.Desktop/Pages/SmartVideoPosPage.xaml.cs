@@ -123,16 +123,16 @@ public partial class SmartVideoPosPage : Page
     private void BtnGuardar_Click(object sender, RoutedEventArgs e)
     {
         SafeActionService.Ejecutar(
-            action: () =>
+            accion: () =>
             {
                 _service.SaveSettings(ReadSettingsFromUi());
                 new AuditoriaService().Registrar("Smart Video POS", "Guardar configuración", "Configuración de videovigilancia de caja actualizada.");
                 SelnoliaMessageBox.Show("Configuración guardada", "La configuración de Smart Video POS fue guardada correctamente.", SelnoliaMessageType.Success, Window.GetWindow(this));
                 RefreshAll();
             },
-            moduleName: "Smart Video POS",
-            friendlyMessage: "No fue posible guardar la configuración.",
-            recoveryHint: "Revise la carpeta, las cámaras y las rutas de FFmpeg.",
+            modulo: "Smart Video POS",
+            tituloError: "No fue posible guardar la configuración.",
+            mensajeUsuario: "Revise la carpeta, las cámaras y las rutas de FFmpeg.",
             owner: Window.GetWindow(this));
     }
 
@@ -146,7 +146,7 @@ public partial class SmartVideoPosPage : Page
         var settings = ReadSettingsFromUi();
         try
         {
-            _service.ValidateSettings(settings, requireCamera: true);
+            _service.ValidateSettings(settings, requireRecordingInputs: true);
         }
         catch (ArgumentException ex)
         {
@@ -169,46 +169,46 @@ public partial class SmartVideoPosPage : Page
         }
 
         SafeActionService.Ejecutar(
-            action: () =>
+            accion: () =>
             {
                 _service.SaveSettings(settings);
                 _service.StartRecording();
                 new AuditoriaService().Registrar("Smart Video POS", "Iniciar grabación", "Grabación de caja iniciada.");
                 UpdateStatus();
             },
-            moduleName: "Smart Video POS",
-            friendlyMessage: "No fue posible iniciar la grabación.",
-            recoveryHint: "Verifique la URL RTSP, usuario, clave y red de la cámara.",
+            modulo: "Smart Video POS",
+            tituloError: "No fue posible iniciar la grabación.",
+            mensajeUsuario: "Verifique la URL RTSP, usuario, clave y red de la cámara.",
             owner: Window.GetWindow(this));
     }
 
     private void BtnDetenerGrabacion_Click(object sender, RoutedEventArgs e)
     {
         SafeActionService.Ejecutar(
-            action: () =>
+            accion: () =>
             {
                 _service.StopRecording();
                 new AuditoriaService().Registrar("Smart Video POS", "Detener grabación", "Grabación de caja detenida.");
                 UpdateStatus();
                 RefreshRecordings();
             },
-            moduleName: "Smart Video POS",
-            friendlyMessage: "No fue posible detener la grabación.",
-            recoveryHint: "Revise los procesos de FFmpeg.",
+            modulo: "Smart Video POS",
+            tituloError: "No fue posible detener la grabación.",
+            mensajeUsuario: "Revise los procesos de FFmpeg.",
             owner: Window.GetWindow(this));
     }
 
     private void BtnIndexar_Click(object sender, RoutedEventArgs e)
     {
         SafeActionService.Ejecutar(
-            action: () =>
+            accion: () =>
             {
                 var index = _service.BuildIndex();
                 SelnoliaMessageBox.Show("Índice generado", $"Se indexaron {index.Count:N0} segmento(s) de video con SHA-256.", SelnoliaMessageType.Success, Window.GetWindow(this));
             },
-            moduleName: "Smart Video POS",
-            friendlyMessage: "No fue posible indexar las grabaciones.",
-            recoveryHint: "Verifique permisos sobre la carpeta de videos.",
+            modulo: "Smart Video POS",
+            tituloError: "No fue posible indexar las grabaciones.",
+            mensajeUsuario: "Verifique permisos sobre la carpeta de videos.",
             owner: Window.GetWindow(this));
     }
 

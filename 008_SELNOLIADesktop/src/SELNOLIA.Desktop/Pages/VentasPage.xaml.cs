@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Data.SqlClient;
-using SELNOLIA.Desktop.Data;
 using SELNOLIA.Core.Accounting;
 using SELNOLIA.Desktop.Helpers;
 using SELNOLIA.Desktop.Services;
@@ -65,6 +64,13 @@ public partial class VentasPage : Page
         _remoteClient = authenticatedClient;
     }
 
+    public async System.Threading.Tasks.Task<bool> EnterAsync(StationWorkspaceScope scope, System.Threading.CancellationToken cancellation)
+    {
+        if (_remoteScope is null || _remoteScope != scope) return false;
+        await (_remoteQueryFinished?.Task ?? System.Threading.Tasks.Task.CompletedTask).WaitAsync(cancellation);
+        return true;
+    }
+
     private async System.Threading.Tasks.Task LoadRemoteSalesAsync(int page, string filter)
     {
         _remoteQuery?.Cancel();
@@ -79,7 +85,7 @@ public partial class VentasPage : Page
         try
         {
             var result = await client.ReadSalesAsync(
-                filter, Selnolia.Core.Inventory.SalesReadPage.PageSize, (page - 1) * Selnolia.Core.Inventory.SalesReadPage.PageSize, query.Token);
+                filter, SELNOLIA.Core.Inventory.SalesReadPage.PageSize, (page - 1) * SELNOLIA.Core.Inventory.SalesReadPage.PageSize, query.Token);
             _remoteScope?.RequireMatch(_remoteClient);
             DgVentas.ItemsSource = result.Sales.Select(row => new VentaModel
             {
@@ -386,9 +392,7 @@ public partial class VentasPage : Page
         SELNOLIA.Desktop.Services.SafeActionService.Ejecutar(() =>
         {
             new ReturnCasesWindow(
-                    readOnly: false,
-                    branchId: null,
-                    cashRegisterId: null)
+                    cashMode: false)
             {
                 Owner = Window.GetWindow(this),
                 OpenLegacyHistory = () => NavigationService?.Navigate(new DevolucionesHistorialPage("Ventas"))
