@@ -96,7 +96,6 @@ public partial class StationSignInWindow
 
                 if (!await RefreshOwnPermissionsAsync(cancellation.Token))
                 {
-                    cashDraft?.Dispose();
                     cashDraft = null;
                     client?.Dispose();
                     client = null;
@@ -113,8 +112,7 @@ public partial class StationSignInWindow
 
                 LogoutButton.Visibility = Visibility.Visible;
                 SessionFrame.Visibility = Visibility.Visible;
-                inactivity = new StationInactivityController(Dispatcher, SuspendWorkspace, pauseWhenUnstable: true);
-                inactivity.RecordActivity();
+                inactivity = new StationInactivityController(this, RefreshOwnPermissionsAsync, SuspendWorkspace);
             }
             else
             {
