@@ -49,7 +49,8 @@ namespace SELNOLIA.Desktop.Services
                     diagnostic.AppendLine($"{server}/{database}: base SELNOLIA encontrada y guardada.");
                     return new DatabaseAutoRecoveryResult(true, candidate, server, database, diagnostic.ToString());
                 }
-                catch (Exception ex) when (ex is SqlException or InvalidOperationException or PlatformNotSupportedException)
+                catch (Exception ex) when (ex is SqlException or InvalidOperationException or PlatformNotSupportedException or
+                    IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
                 {
                     diagnostic.AppendLine($"{server}/{database}: {ex.Message}");
                 }
