@@ -67,7 +67,7 @@ namespace SELNOLIA.Desktop.Pages
                     SelnoliaMessageType.Warning,
                     "Sí",
                     "No",
-                    true);
+                    isDangerousConfirmation: true);
 
                 var owner = Window.GetWindow(this);
                 if (owner is not null)
