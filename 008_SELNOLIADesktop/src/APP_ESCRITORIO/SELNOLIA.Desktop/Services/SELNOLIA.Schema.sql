@@ -144,7 +144,7 @@ CREATE TABLE dbo.AuditoriaEventos
     Descripcion NVARCHAR(MAX) NULL,
     TablaAfectada NVARCHAR(100) NULL,
     RegistroId NVARCHAR(100) NULL,
-    IP NVARCHAR(60) NULL,
+    IP NVARCHAR(150) NULL,
     Fecha DATETIME2 NOT NULL DEFAULT SYSDATETIME()
 );
 GO
@@ -277,7 +277,7 @@ CREATE TABLE dbo.MovimientosInventario
     SucursalId INT NOT NULL,
     TipoMovimiento NVARCHAR(50) NOT NULL,
     Cantidad DECIMAL(18,2) NOT NULL,
-    CostoUnitario DECIMAL(18,2) NOT NULL DEFAULT (0),
+    CostoUnitario DECIMAL(18,2) NULL,
     Referencia NVARCHAR(250) NULL,
     UsuarioId INT NULL,
     Fecha DATETIME2 NOT NULL DEFAULT SYSDATETIME()
@@ -374,7 +374,7 @@ IF OBJECT_ID('dbo.Compras', 'U') IS NULL
 CREATE TABLE dbo.Compras
 (
     CompraId BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    ProveedorId INT NULL,
+    ProveedorId INT NOT NULL,
     UsuarioId INT NOT NULL,
     SucursalId INT NOT NULL,
     Fecha DATETIME2 NOT NULL DEFAULT SYSDATETIME(),
@@ -415,11 +415,11 @@ IF OBJECT_ID('dbo.CuentasPorCobrar', 'U') IS NULL
 CREATE TABLE dbo.CuentasPorCobrar
 (
     CuentaCobrarId BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    ClienteId INT NULL,
+    ClienteId INT NOT NULL,
     VentaId BIGINT NULL,
     MontoOriginal DECIMAL(18,2) NOT NULL,
     MontoPendiente DECIMAL(18,2) NOT NULL,
-    FechaVencimiento DATE NULL,
+    FechaVencimiento DATE NOT NULL,
     Estado NVARCHAR(30) NOT NULL DEFAULT ('Pendiente')
 );
 GO
@@ -428,11 +428,11 @@ IF OBJECT_ID('dbo.CuentasPorPagar', 'U') IS NULL
 CREATE TABLE dbo.CuentasPorPagar
 (
     CuentaPagarId BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    ProveedorId INT NULL,
+    ProveedorId INT NOT NULL,
     CompraId BIGINT NULL,
     MontoOriginal DECIMAL(18,2) NOT NULL,
     MontoPendiente DECIMAL(18,2) NOT NULL,
-    FechaVencimiento DATE NULL,
+    FechaVencimiento DATE NOT NULL,
     Estado NVARCHAR(30) NOT NULL DEFAULT ('Pendiente')
 );
 GO
