@@ -82,6 +82,16 @@ public class SchemaScriptTests
     }
 
     [Fact]
+    public void Initializer_finds_the_script_by_its_name_in_the_desktop_assembly()
+    {
+        var assembly = typeof(SELNOLIA.Desktop.Services.DatabaseInitializerService).Assembly;
+        string resource = assembly.GetManifestResourceNames().Single(x => x.EndsWith("SELNOLIA.Schema.sql", StringComparison.Ordinal));
+
+        using var reader = new StreamReader(assembly.GetManifestResourceStream(resource)!);
+        Assert.Equal(File.ReadAllText(ScriptPath), reader.ReadToEnd());
+    }
+
+    [Fact]
     public void Every_table_and_column_the_startup_checks_require_is_created()
     {
         string startup = Source("StartupValidationService.cs"), published = Source("DatabaseMigrationService.cs");
