@@ -1,7 +1,9 @@
 -- SELNOLIA Enterprise: esquema base (SQL Server).
 -- DatabaseInitializerService lo ejecuta cuando dbo.Usuarios no existe; despues aplica sus
 -- tablas/columnas de ejecucion y datos base, y DatabaseMigrationService las migraciones F19+.
--- Las columnas que agregan el inicializador o las migraciones se dejan a ellos.
+-- Las columnas que agregan el inicializador o las migraciones se dejan a ellos, salvo las que
+-- los datos base del inicializador insertan antes de las migraciones (Usuarios.IntentosFallidos,
+-- BloqueadoHasta, UltimoAcceso y Permisos.Activo; F19/F22 las encuentran y siguen).
 -- dbo.Usuarios se crea al final: si el script se interrumpe, el siguiente inicio lo reintenta.
 
 IF OBJECT_ID('dbo.Empresas', 'U') IS NULL
