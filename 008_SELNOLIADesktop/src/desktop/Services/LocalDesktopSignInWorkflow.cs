@@ -1,5 +1,8 @@
+using System.Net.Http;
+using System.Text.Json;
 using System.Windows;
 using Microsoft.Data.SqlClient;
+using SELNOLIA.Desktop.Models;
 using SELNOLIA.Desktop.Views;
 using SELNOLIA.Security.Authentication;
 
@@ -9,11 +12,14 @@ namespace SELNOLIA.Desktop.Services;
 /// Inicio de sesion contra la base configurada (Estandar, Servidor o Cliente directo) con
 /// <see cref="SqlAuthenticationCore"/>: BCrypt, bloqueo tras intentos fallidos y auditoria en la
 /// misma transaccion. Llena <see cref="SessionService"/>, exige el cambio de una contrasena
-/// temporal y solo entonces autoriza la operacion y crea el espacio de trabajo.
+/// temporal y completa el control de actualizacion; solo entonces autoriza la operacion y
+/// crea el espacio de trabajo.
 /// </summary>
 internal sealed class LocalDesktopSignInWorkflow : IDesktopSignInWorkflow
 {
     private readonly Func<Window> _createWorkspace;
+
+    internal LoginUpdateState UpdateState { get; private set; } = LoginUpdateState.NotChecked;
 
     internal LocalDesktopSignInWorkflow() : this(() => new MainWindow())
     {
@@ -51,6 +57,11 @@ internal sealed class LocalDesktopSignInWorkflow : IDesktopSignInWorkflow
             ClearSession();
             throw new UnauthorizedAccessException("Debe cambiar la contrasena temporal antes de operar.");
         }
+        if (!await CompletarControlActualizacionAsync(owner, reportStatus))
+        {
+            ClearSession();
+            throw new OperationCanceledException();
+        }
         AppStateService.OperationsAuthorized = true;
         await new BirthdayLoginPromptService().ShowBeforeOperationsAsync(owner, () => !isClosed());
         if (isClosed())
@@ -59,6 +70,37 @@ internal sealed class LocalDesktopSignInWorkflow : IDesktopSignInWorkflow
             throw new OperationCanceledException();
         }
         return _createWorkspace();
+    }
+
+    private async Task<bool> CompletarControlActualizacionAsync(Window owner, Action<string> reportStatus)
+    {
+        UpdateState = LoginUpdateState.Checking;
+        reportStatus("Comprobando actualizaciones...");
+        var updater = new SelnoliaAutoUpdateService();
+        AutoUpdateInfoModel update;
+        try
+        {
+            update = await updater.BuscarActualizacionAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TimeoutException or TaskCanceledException or
+            InvalidDataException or JsonException or ArgumentException)
+        {
+            // Sin el manifiesto publicado no se bloquea un equipo que opera sin internet.
+            new SystemLogService().Error("Actualizacion", "No se pudo comprobar la version publicada al iniciar sesion.", ex);
+            UpdateState = LoginUpdateState.Allowed;
+            return true;
+        }
+        if (!update.UpdateAvailable)
+        {
+            UpdateState = LoginUpdateState.Allowed;
+            return true;
+        }
+        UpdateState = LoginUpdateState.UpdateRequired;
+        var dialog = new MandatoryUpdateWindow(update, updater) { Owner = owner };
+        dialog.ShowDialog();
+        UpdateState = dialog.InstallerStarted ? LoginUpdateState.InstallerStarted : LoginUpdateState.Aborted;
+        if (!dialog.InstallerStarted) Application.Current.Shutdown();
+        return false;
     }
 
     public void ClearSession()
