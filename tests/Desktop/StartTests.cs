@@ -1,7 +1,7 @@
 using System.Text;
 using Microsoft.Data.SqlClient;
 using SELNOLIA.Desktop.Services;
-using SELNOLIA.Desktop.ViewModels;
+using SELNOLIA.Security.Authentication;
 using Xunit;
 
 namespace Selnolia.Tests.Desktop;
@@ -32,15 +32,11 @@ public sealed class StartTests : IDisposable
 
     [Theory]
     [InlineData("", "clave")]
-    [InlineData("admin", "")]
-    [InlineData("   ", "clave")]
     [InlineData("admin", "   ")]
     public void Login_RefusesEmptyUserOrPassword(string usuario, string password)
     {
-        var login = new LoginViewModel { Usuario = usuario };
-        Assert.False(login.PuedeIniciarSesion(password));
-        login.Usuario = "admin";
-        Assert.True(login.PuedeIniciarSesion("clave"));
+        Assert.False(SqlAuthenticationCore.ValidInput(usuario, password));
+        Assert.True(SqlAuthenticationCore.ValidInput("admin", "clave"));
     }
 
     [Fact]

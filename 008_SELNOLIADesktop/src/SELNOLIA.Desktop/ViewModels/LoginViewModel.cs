@@ -50,9 +50,6 @@ namespace SELNOLIA.Desktop.ViewModels
             VerificarSistema();
         }
 
-        public bool PuedeIniciarSesion(string password) =>
-            !string.IsNullOrWhiteSpace(Usuario) && !string.IsNullOrWhiteSpace(password);
-
         private void VerificarSistema()
         {
             EstadoSql = _databaseService.ObtenerEstadoConexion();

@@ -3,6 +3,7 @@ using System.Windows.Media.Imaging;
 using Microsoft.Data.SqlClient;
 using SELNOLIA.Desktop.Services;
 using SELNOLIA.Desktop.ViewModels;
+using SELNOLIA.Security.Authentication;
 
 namespace SELNOLIA.Desktop.Views
 {
@@ -126,7 +127,7 @@ namespace SELNOLIA.Desktop.Views
             if (_signingIn || _closed) return;
             var usuario = _viewModel.Usuario.Trim();
             var password = TxtPassword.Password;
-            if (!_viewModel.PuedeIniciarSesion(password))
+            if (!SqlAuthenticationCore.ValidInput(usuario, password))
             {
                 SelnoliaMessageBox.Show(
                     _localizationService.T("Login.AccessDenied"),
