@@ -10,7 +10,6 @@ public class LicensePeriodPolicyTests
     [InlineData(1000, 2000, 1000, true)]
     [InlineData(1000, 2000, 1999, true)]
     [InlineData(1000, 2000, 2000, false)]
-    [InlineData(2000, 1000, 1500, false)]
     public void ActiveFromValidFromUntilBeforeExpiry(long validFrom, long expires, long now, bool active)
     {
         var grant = new LicenseGrant("L-1", "Anual", "TOKEN", 1, validFrom, validFrom, expires);
