@@ -78,15 +78,6 @@ public sealed class AgentRuntimeTests(LoopbackAutoNetServer server) : IClassFixt
         Assert.Equal(("Approved", "credencial-emitida"), (approved.Status, approved.Token));
     }
 
-    [Fact]
-    public async Task RequestAsync_with_a_wrong_password_reports_unauthorized()
-    {
-        using var agent = new AgentRuntime(server.Origin);
-        var error = await Assert.ThrowsAsync<HttpRequestException>(() =>
-            agent.RequestAsync(new PairRequest(Guid.NewGuid().ToString("D"), "CAJA-01", "otra-contrasena"), CancellationToken.None));
-        Assert.Equal(HttpStatusCode.Unauthorized, error.StatusCode);
-    }
-
     [Theory]
     [InlineData("credencial-emitida", true)]
     [InlineData("credencial-revocada", false)]

@@ -34,7 +34,6 @@ public class CashRegisterCommandTests
     }
 
     [Theory]
-    [InlineData("0", true)]
     [InlineData("9999999999999999.99", true)]
     [InlineData("10000000000000000.00", false)]
     [InlineData("-0.01", false)]

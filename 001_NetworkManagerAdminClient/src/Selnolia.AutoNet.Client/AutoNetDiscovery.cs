@@ -55,7 +55,6 @@ public static class AutoNetDiscovery
         {
             BaseAddress = root,
             Timeout = TimeSpan.FromSeconds(12),
-            MaxResponseContentBufferSize = 64 * 1024,
         };
         var health = await http.GetFromJsonAsync<Health>("api/autonet/health", JsonOptions, ct).ConfigureAwait(false);
         if (health is not { Status: "Online" } || !Guid.TryParse(health.ServerId, out var id) || id == Guid.Empty)

@@ -6,7 +6,7 @@ public sealed record PairResult(string DeviceId, string ClaimSecret, string Stat
 
 public sealed record PairClaim(string DeviceId, string ClaimSecret);
 
-public sealed record ClaimResult(string Status, string Token);
+public sealed record ClaimResult(string Status, string? Token);
 
 public sealed record VerifyRequest(string DeviceId, string Token);
 
