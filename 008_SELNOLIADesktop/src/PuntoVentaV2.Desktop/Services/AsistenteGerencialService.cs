@@ -18,12 +18,12 @@ public sealed class AsistenteGerencialService
         return texto switch
         {
             "HOY" => QuePasoHoy(sucursalId),
-            "COMPRAR" => QueDeboComprar(sucursalId),
-            "URGENTE" => HayAlgoUrgente(sucursalId),
+            "COMPRAR" or "INVENTARIO" => QueDeboComprar(sucursalId),
+            "URGENTE" or "ALERTAS" => HayAlgoUrgente(sucursalId),
             "APRENDIZAJE" => QueAprendioSelnolia(sucursalId),
             "MASVENDIDOS" => ProductosMasVendidos(sucursalId),
             "CAJA" => ComoEstaLaCaja(sucursalId),
-            "CUENTAS" => QuienMeDebe(sucursalId),
+            "CUENTAS" or "CREDITOS" => QuienMeDebe(sucursalId),
             "DORMIDOS" => ProductosDormidos(sucursalId),
             "MARGEN" => ComoEstaElMargen(sucursalId),
             _ => QuePasoHoy(sucursalId)
