@@ -104,7 +104,7 @@ public sealed class SessionServiceTests
     [Fact]
     public void IsCurrent_HoldsOnlyForTheGenerationOfTheOpenSession()
     {
-        SessionService.IniciarSesion(5, "Ana Perez", "ana", "Cajero", "Empresa", 1);
+        SessionService.IniciarSesion(5, "Ana Perez", "ana", "Empresa", 1);
         long first = SessionService.Generation;
         Assert.True(SessionService.IsCurrent(first));
 
@@ -112,7 +112,7 @@ public sealed class SessionServiceTests
         Assert.False(SessionService.IsCurrent(first));
         Assert.False(SessionService.IsCurrent(SessionService.Generation));
 
-        SessionService.IniciarSesion(5, "Ana Perez", "ana", "Cajero", "Empresa", 1);
+        SessionService.IniciarSesion(5, "Ana Perez", "ana", "Empresa", 1);
         Assert.False(SessionService.IsCurrent(first));
         SessionService.Limpiar();
     }

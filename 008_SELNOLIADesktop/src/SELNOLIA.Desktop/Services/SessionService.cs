@@ -7,23 +7,19 @@ public static class SessionService
     public static int UsuarioId { get; private set; }
     public static string NombreCompleto { get; private set; } = string.Empty;
     public static string Usuario { get; private set; } = string.Empty;
-    public static string Rol { get; private set; } = string.Empty;
     public static string Empresa { get; private set; } = string.Empty;
     public static int SucursalId { get; private set; }
-    public static bool IsLoggedIn { get; private set; }
     public static long Generation => Interlocked.Read(ref _generation);
 
-    public static bool IsCurrent(long generation) => IsLoggedIn && generation == Generation;
+    public static bool IsCurrent(long generation) => UsuarioId > 0 && generation == Generation;
 
-    public static void IniciarSesion(int usuarioId, string nombreCompleto, string usuario, string rol, string empresa, int sucursalId)
+    public static void IniciarSesion(int usuarioId, string nombreCompleto, string usuario, string empresa, int sucursalId)
     {
         UsuarioId = usuarioId;
         NombreCompleto = nombreCompleto;
         Usuario = usuario;
-        Rol = rol;
         Empresa = empresa;
         SucursalId = sucursalId;
-        IsLoggedIn = true;
         Interlocked.Increment(ref _generation);
     }
 
@@ -32,10 +28,8 @@ public static class SessionService
         UsuarioId = 0;
         NombreCompleto = string.Empty;
         Usuario = string.Empty;
-        Rol = string.Empty;
         Empresa = string.Empty;
         SucursalId = 0;
-        IsLoggedIn = false;
         Interlocked.Increment(ref _generation);
     }
 }

@@ -50,7 +50,7 @@ internal sealed class LocalDesktopSignInWorkflow : IDesktopSignInWorkflow
         if (isClosed()) throw new OperationCanceledException();
 
         AppStateService.OperationsAuthorized = false;
-        SessionService.IniciarSesion(result.UsuarioId, result.Nombre, result.Usuario, result.Rol, result.Empresa, result.SucursalId);
+        SessionService.IniciarSesion(result.UsuarioId, result.Nombre, result.Usuario, result.Empresa, result.SucursalId);
         if (result.RequiereCambioPassword &&
             new ChangePasswordWindow { Owner = owner }.ShowDialog() != true)
         {
