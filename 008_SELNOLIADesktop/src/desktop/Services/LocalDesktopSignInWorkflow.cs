@@ -19,8 +19,6 @@ internal sealed class LocalDesktopSignInWorkflow : IDesktopSignInWorkflow
 {
     private readonly Func<Window> _createWorkspace;
 
-    internal LoginUpdateState UpdateState { get; private set; } = LoginUpdateState.NotChecked;
-
     internal LocalDesktopSignInWorkflow() : this(() => new MainWindow())
     {
     }
@@ -74,7 +72,6 @@ internal sealed class LocalDesktopSignInWorkflow : IDesktopSignInWorkflow
 
     private async Task<bool> CompletarControlActualizacionAsync(Window owner, Action<string> reportStatus)
     {
-        UpdateState = LoginUpdateState.Checking;
         reportStatus("Comprobando actualizaciones...");
         var updater = new SelnoliaAutoUpdateService();
         AutoUpdateInfoModel update;
@@ -87,18 +84,11 @@ internal sealed class LocalDesktopSignInWorkflow : IDesktopSignInWorkflow
         {
             // Sin el manifiesto publicado no se bloquea un equipo que opera sin internet.
             new SystemLogService().Error("Actualizacion", "No se pudo comprobar la version publicada al iniciar sesion.", ex);
-            UpdateState = LoginUpdateState.Allowed;
             return true;
         }
-        if (!update.UpdateAvailable)
-        {
-            UpdateState = LoginUpdateState.Allowed;
-            return true;
-        }
-        UpdateState = LoginUpdateState.UpdateRequired;
+        if (!update.UpdateAvailable) return true;
         var dialog = new MandatoryUpdateWindow(update, updater) { Owner = owner };
         dialog.ShowDialog();
-        UpdateState = dialog.InstallerStarted ? LoginUpdateState.InstallerStarted : LoginUpdateState.Aborted;
         if (!dialog.InstallerStarted) Application.Current.Shutdown();
         return false;
     }
