@@ -922,10 +922,7 @@ public partial class NetworkSetupWindow : Window, IComponentConnector
         if (dialog.ShowDialog(this) != true) return;
         try
         {
-            var file = new FileInfo(dialog.FileName);
-            if (file.Length is < 1 or > ServerTrustBundle.MaximumBytes)
-                throw new InvalidDataException("Invalid trust bundle size.");
-            var trusted = TrustedServerAuthority.Import(File.ReadAllBytes(file.FullName));
+            var trusted = TrustedServerAuthority.Import(File.ReadAllBytes(dialog.FileName));
             TrustedServerId.Text = trusted.Bundle.ServerId.ToString("N");
             PreparationState.Text =
                 $"Confianza inicial importada: {trusted.Bundle.BusinessName}.\nHuella: {trusted.Bundle.AuthoritySha256}\nCompruebe la huella con el administrador del servidor. Vinculacion pendiente; aun no se enviaron credenciales.";
