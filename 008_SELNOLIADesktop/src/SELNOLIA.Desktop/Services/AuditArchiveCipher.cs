@@ -16,8 +16,8 @@ public static class AuditArchiveCipher
     private const int TagSize = 16;
     private const int Iterations = 600_000;
     private const int HeaderSize = 8 + SaltSize + NonceSize + TagSize;
-    public const int MinimumPassphraseLength = 20;
-    public const int MaximumPassphraseLength = 256;
+    private const int MinimumPassphraseLength = 20;
+    private const int MaximumPassphraseLength = 256;
 
     public static void ValidatePassphrase(ReadOnlySpan<char> passphrase)
     {

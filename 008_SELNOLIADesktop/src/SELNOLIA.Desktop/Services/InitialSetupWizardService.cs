@@ -62,7 +62,7 @@ public sealed class InitialSetupWizardService
         return path;
     }
 
-    internal static InitialSetupSummaryModel Resumir(List<InitialSetupStepModel> pasos)
+    private static InitialSetupSummaryModel Resumir(List<InitialSetupStepModel> pasos)
     {
         for (var i = 0; i < pasos.Count; i++)
             pasos[i].Orden = i + 1;

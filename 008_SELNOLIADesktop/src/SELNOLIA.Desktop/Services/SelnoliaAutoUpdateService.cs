@@ -15,7 +15,7 @@ namespace SELNOLIA.Desktop.Services;
 /// </summary>
 public sealed class SelnoliaAutoUpdateService
 {
-    public const string ManifestUrl = "https://rentatro.com/selnolia/updates/selnolia-update.json";
+    private const string ManifestUrl = "https://rentatro.com/selnolia/updates/selnolia-update.json";
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) };
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
@@ -91,7 +91,7 @@ public sealed class SelnoliaAutoUpdateService
         Process.Start(new ProcessStartInfo(setupPath) { UseShellExecute = true });
     }
 
-    internal static bool EsMasReciente(string publicada, string local)
+    private static bool EsMasReciente(string publicada, string local)
     {
         if (!Version.TryParse(publicada, out var remota) || !Version.TryParse(local, out var instalada))
             throw new InvalidDataException($"Versión no válida: publicada '{publicada}', instalada '{local}'.");
