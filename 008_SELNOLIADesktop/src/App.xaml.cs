@@ -52,7 +52,7 @@ namespace SELNOLIA.Desktop
                 PairingPassword = password,
                 AdminApiKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)),
                 SqlAdministrativeDataSource = builder.DataSource,
-                SqlClientDataSource = "tcp:" + (builder.DataSource.StartsWith("lpc:", StringComparison.OrdinalIgnoreCase) ? builder.DataSource[4..] : builder.DataSource),
+                SqlClientDataSource = "tcp:" + (builder.DataSource.StartsWith("lpc:", StringComparison.OrdinalIgnoreCase) || builder.DataSource.StartsWith("tcp:", StringComparison.OrdinalIgnoreCase) ? builder.DataSource[4..] : builder.DataSource),
                 SqlDatabaseName = builder.InitialCatalog
             };
             ServerDeploymentConfiguration.SaveNew(config, certificate, certificatePassword, null);
