@@ -28,9 +28,9 @@ internal static class LocalNetworkManagerConfiguration
         return JsonNode.Parse(File.ReadAllBytes(path)) ?? throw new InvalidDataException("Falta la configuracion del gestor.");
     }
 
-    internal static LocalNetworkAdministration? ReadLocalAdministration(string? directory = null)
+    internal static LocalNetworkAdministration? ReadLocalAdministration()
     {
-        var root = Path.GetFullPath(directory ?? ServerDeploymentConfiguration.ServiceDirectory);
+        var root = Path.GetFullPath(ServerDeploymentConfiguration.ServiceDirectory);
         if (!File.Exists(Path.Combine(root, "server-settings.json"))) return null;
         var serverId = ReadSettings(root)["AutoNet"]?["ServerId"]?.GetValue<string>()
             ?? throw new InvalidDataException("Falta la identidad del gestor.");
