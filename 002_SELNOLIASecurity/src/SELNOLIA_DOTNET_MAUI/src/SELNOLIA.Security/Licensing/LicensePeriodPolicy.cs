@@ -9,8 +9,6 @@ public static class LicensePeriodPolicy
     {
         ArgumentNullException.ThrowIfNull(grant);
         var currentUnix = now.ToUnixTimeSeconds();
-        return grant.ValidFromUnix < grant.ExpiresUnix &&
-            currentUnix >= grant.ValidFromUnix &&
-            currentUnix < grant.ExpiresUnix;
+        return currentUnix >= grant.ValidFromUnix && currentUnix < grant.ExpiresUnix;
     }
 }
