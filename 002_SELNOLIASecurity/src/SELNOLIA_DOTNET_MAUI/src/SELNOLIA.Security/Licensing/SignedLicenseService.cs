@@ -17,7 +17,7 @@ public class SignedLicenseService
 
     public LicenseGrant ValidateGrant(string signedGrant, string hardwareId, DateTimeOffset now)
     {
-        if (string.IsNullOrWhiteSpace(signedGrant) || signedGrant.Length > 4096)
+        if (string.IsNullOrWhiteSpace(signedGrant))
             throw new InvalidOperationException("Concesion de licencia invalida.");
         if (string.IsNullOrWhiteSpace(hardwareId) || !hardwareId.Any(char.IsLetterOrDigit))
             throw new InvalidOperationException("No se pudo verificar la identidad de este equipo.");
