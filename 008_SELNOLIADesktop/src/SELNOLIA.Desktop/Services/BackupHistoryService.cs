@@ -18,12 +18,9 @@ public class BackupHistoryService
             connection.Open();
 
             const string sql = """
-                IF OBJECT_ID('dbo.BackupHistorial', 'U') IS NOT NULL
-                BEGIN
-                    INSERT INTO dbo.BackupHistorial
-                    (NombreArchivo, Ruta, TamanoMB, Tipo, Exitoso, Observacion, UsuarioId, Equipo, Fecha)
-                    VALUES (@NombreArchivo, @Ruta, @TamanoMB, @Tipo, @Exitoso, @Observacion, @UsuarioId, @Equipo, SYSDATETIME());
-                END;
+                INSERT INTO dbo.BackupHistorial
+                (NombreArchivo, Ruta, TamanoMB, Tipo, Exitoso, Observacion, UsuarioId, Equipo, Fecha)
+                VALUES (@NombreArchivo, @Ruta, @TamanoMB, @Tipo, @Exitoso, @Observacion, @UsuarioId, @Equipo, SYSDATETIME());
                 """;
 
             using var command = new SqlCommand(sql, connection);
