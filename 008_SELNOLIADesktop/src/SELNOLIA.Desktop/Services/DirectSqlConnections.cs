@@ -92,7 +92,6 @@ public static class DirectSqlServerProfile
     public static string? Load(string path)
     {
         if (!File.Exists(path)) return null;
-        if (new FileInfo(path).Length > 4096) throw new InvalidDataException("El perfil del Servidor no es valido.");
         var profile = JsonSerializer.Deserialize<Profile>(File.ReadAllBytes(path))
             ?? throw new InvalidDataException("El perfil del Servidor no es valido.");
         if (profile.Schema != 1) throw new InvalidDataException("Version de perfil del Servidor no compatible.");
