@@ -1,6 +1,7 @@
 global using AutoNetOptions = SELNOLIA.Data.Networking.ServerDeploymentOptions;
 global using SELNOLIA.AutoNet.Server;
 global using Selnolia.AutoNet.Agent;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.RateLimiting;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -20,6 +21,15 @@ builder.Services.AddRateLimiter(limiter =>
             _ => new FixedWindowRateLimiterOptions { PermitLimit = permits, Window = TimeSpan.FromMinutes(1) }));
 });
 builder.WebHost.UseUrls("https://*:48372");
+var thumbprint = builder.Configuration["AutoNet:CertificateThumbprint"];
+if (!string.IsNullOrEmpty(thumbprint))
+    builder.WebHost.ConfigureKestrel(kestrel => kestrel.ConfigureHttpsDefaults(https =>
+    {
+        using var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+        store.Open(OpenFlags.ReadOnly);
+        https.ServerCertificate = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false).FirstOrDefault()
+            ?? throw new InvalidOperationException("No certificate with AutoNet:CertificateThumbprint in LocalMachine\\My.");
+    }));
 
 var app = builder.Build();
 app.UseRateLimiter();
