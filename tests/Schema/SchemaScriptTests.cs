@@ -135,4 +135,15 @@ public class SchemaScriptTests
             Assert.All(tables[table].Where(c => c.Value).Select(c => c.Key), c => Assert.Contains(c, given, StringComparer.OrdinalIgnoreCase));
         }
     }
+
+    [Fact]
+    public void New_database_gives_the_master_administrator_the_global_permission()
+    {
+        var seed = Regex.Match(Source("DatabaseInitializerService.cs"), @"INSERT INTO @PermisosBase.*?;", RegexOptions.Singleline).Value;
+        var rows = Statements<RowValue>(Parse(seed, out var errors)).Select(r => string.Join("|", r.ColumnValues.OfType<StringLiteral>().Select(v => v.Value)));
+
+        Assert.Empty(errors);
+        Assert.Contains(rows, r => r.StartsWith("*|*|", StringComparison.Ordinal));
+    }
+
 }

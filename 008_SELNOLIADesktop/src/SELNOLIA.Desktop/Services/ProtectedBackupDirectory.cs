@@ -10,18 +10,20 @@ namespace SELNOLIA.Desktop.Services;
 /// Carpeta "SELNOLIA Backups" dentro del destino elegido: privada para el usuario actual y SYSTEM,
 /// con permiso de lectura/escritura (sin borrar ni cambiar permisos) solo para el servicio local de SQL Server
 /// que escribe el .bak. Queda retenida (sin renombrar ni sustituir por un enlace) mientras dura el respaldo;
-/// Seal deja el archivo terminado solo para el usuario y SYSTEM.
+/// Seal deja el archivo terminado solo para el usuario y SYSTEM, con lectura para ese servicio (RESTORE lee el .bak).
 /// </summary>
 internal sealed class ProtectedBackupDirectory : IDisposable
 {
     private const string FolderName = "SELNOLIA Backups";
     private readonly WindowsFileReadLease _lease;
     private readonly SecurityIdentifier _owner;
+    private readonly SecurityIdentifier? _service;
 
-    private ProtectedBackupDirectory(WindowsFileReadLease lease, SecurityIdentifier owner)
+    private ProtectedBackupDirectory(WindowsFileReadLease lease, SecurityIdentifier owner, SecurityIdentifier? service)
     {
         _lease = lease;
         _owner = owner;
+        _service = service;
     }
 
     public string Path => _lease.FullPath;
@@ -35,7 +37,8 @@ internal sealed class ProtectedBackupDirectory : IDisposable
         var owner = identity.User ?? throw new UnauthorizedAccessException("No se pudo identificar la cuenta de Windows actual.");
 
         var security = WindowsPrivateStorageAcl.Directory(owner);
-        if (SqlServiceSid(connection) is { } service)
+        var service = SqlServiceSid(connection);
+        if (service is not null)
             security.AddAccessRule(new FileSystemAccessRule(service, FileSystemRights.Read | FileSystemRights.Write | FileSystemRights.Synchronize,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
 
@@ -47,7 +50,7 @@ internal sealed class ProtectedBackupDirectory : IDisposable
         {
             if (existed) info.SetAccessControl(security);
             WindowsPrivateStorageAcl.RequireExact(info.GetAccessControl(), security);
-            return new ProtectedBackupDirectory(lease, owner);
+            return new ProtectedBackupDirectory(lease, owner, service);
         }
         catch { lease.Dispose(); throw; }
     }
@@ -61,6 +64,8 @@ internal sealed class ProtectedBackupDirectory : IDisposable
             lease.RequireSingleLink();
         var info = new FileInfo(full);
         var security = WindowsPrivateStorageAcl.File(_owner);
+        if (_service is not null)
+            security.AddAccessRule(new FileSystemAccessRule(_service, FileSystemRights.Read | FileSystemRights.Synchronize, AccessControlType.Allow));
         info.SetAccessControl(security);
         WindowsPrivateStorageAcl.RequireExact(info.GetAccessControl(), security);
     }

@@ -544,6 +544,7 @@ DECLARE @PermisosBase TABLE
 
 INSERT INTO @PermisosBase (Modulo, Accion, Descripcion)
 VALUES
+    ('*', '*', 'Permiso global de la cuenta maestra administradora.'),
     ('Dashboard', 'Ver', 'Ver dashboard ejecutivo.'),
     ('Ventas', 'Administrar', 'Crear, consultar, imprimir y anular ventas.'),
     ('Ventas', 'Crear', 'Crear ventas y facturas de venta.'),
