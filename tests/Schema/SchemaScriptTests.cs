@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
@@ -146,4 +147,13 @@ public class SchemaScriptTests
         Assert.Contains(rows, r => r.StartsWith("*|*|", StringComparison.Ordinal));
     }
 
+    [Fact]
+    public void Released_migrations_add_the_purchase_line_that_supplier_returns_read()
+    {
+        var list = typeof(SELNOLIA.Desktop.Services.DatabaseMigrationService).GetMethod("ObtenerMigraciones", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var steps = ((System.Collections.IEnumerable)list.Invoke(null, null)!).Cast<object>()
+            .Select(m => ((Delegate)m.GetType().GetProperty("Accion")!.GetValue(m)!).Method.Name);
+
+        Assert.Contains("AplicarDevolucionesCompraProveedor", steps);
+    }
 }

@@ -225,6 +225,7 @@ VALUES
     ('Licencias', 'FechaUltimaValidacion'),
     ('Devoluciones', 'Estado'),
     ('DevolucionDetalles', 'VentaDetalleId'),
+    ('DevolucionDetalles', 'CompraDetalleId'),
     ('CompanyReturnPolicies','RulesJson'),
     ('ReturnSaleSnapshots','SoldAt');
 
@@ -379,6 +380,7 @@ SELECT Objeto FROM @Faltantes ORDER BY Objeto;";
             new("F72-011-CUARENTENA", "Inspeccion y destinos trazables de cuarentena.", (c,t,r)=>{QuarantineSchema.Apply(c,t);r.Add("Cuarentena preparada; sin liberar existencias automaticamente.");}),
             new("F72-012-SOPORTE-USO-UNICO", "Solicitudes de soporte registradas y consumo atomico de un solo uso.", (c,t,r)=>{SupportRecoverySchema.Apply(c,t);r.Add("Recuperacion por soporte de uso unico preparada; no modifica contrasenas existentes.");}),
             new("F72-013-VENCIDOS-HISTORIAL", "Acciones de vencidos inmutables y resolucion trazable de proveedor.", (c,t,r)=>{ExpiredInventorySchema.Apply(c,t);r.Add("Historial de vencidos protegido; sin modificar acciones ni existencias anteriores.");}),
+            new("F72-014-DEVOLUCIONES-COMPRA-PROVEEDOR", "Dependencias de devoluciones de compra/proveedor usadas por Compras.", AplicarDevolucionesCompraProveedor),
             new("F73-001-DEVOLUCIONES-COMPRA-PROVEEDOR", "Flujo profesional de devoluciones de compra/proveedor con inventario, caja y CxP.", AplicarDevolucionesCompraProveedor),
             new("F74-001-CREDITO-PRECIOS-CLIENTE", "Politicas de credito y precios especiales por cliente.", AplicarCreditoPreciosCliente),
             new("F75-001-CEDULA-UNICA-CLIENTES", "Proteccion de cedula unica para clientes.", AplicarCedulaUnicaClientes),

@@ -89,7 +89,7 @@ public partial class ReturnSaleWindow : Window
         {
             Guid id = new ReturnWorkflowService().Request(_sale.SaleId, Reason.Text,
                 _sale.Lines.Where(x => x.SelectedForReturn && x.Quantity > 0)
-                    .Select(x => new ReturnSelection(x.DetailId, x.Remaining, x.Destination)).ToArray());
+                    .Select(x => new ReturnSelection(x.DetailId, x.Quantity, x.Destination)).ToArray());
             SelnoliaMessageBox.Show("Solicitud registrada", $"Solicitud {id.ToString()[..8]}. Pendiente de confirmar en Caja; todavia no se ha reembolsado ni cambiado inventario.", SelnoliaMessageType.Success, this);
             DialogResult = true;
         }
@@ -111,10 +111,10 @@ public partial class ReturnSaleWindow : Window
     private void UpdateSelectionTotal()
     {
         if (_sale == null || SelectedTotal == null) return;
-        var selected = _sale.Lines.Where(l => l.SelectedForReturn && l.Remaining > 0).ToList();
+        var selected = _sale.Lines.Where(l => l.SelectedForReturn && l.Quantity > 0).ToList();
         decimal total = selected.Sum(l => SELNOLIA.Desktop.Services.ReturnWorkflowService.Allocate(
-            l.OriginalTotal, l.Returned + l.Reserved, l.Remaining, l.Bought));
-        SelectedTotal.Text = $"Articulos: {selected.Count} · Cantidad: {selected.Sum(l => l.Remaining):0.##} · Total a devolver: {total:N2}";
+            l.OriginalTotal, l.Returned + l.Reserved, Math.Min(l.Quantity, l.Remaining), l.Bought));
+        SelectedTotal.Text = $"Articulos: {selected.Count} · Cantidad: {selected.Sum(l => l.Quantity):0.##} · Total a devolver: {total:N2}";
     }
 
 }

@@ -112,7 +112,7 @@ public sealed class TechnicalSupportPackageService
             connection.Open();
             Agregar(result, "SQL Server", "OK", "Conexión SQL Server correcta.", "Mantener respaldo antes de actualizaciones.");
 
-            foreach (var table in new[] { "Usuarios", "Roles", "Permisos", "AuditoriaEventos", "Productos", "Inventario", "LotesInventario", "Compras", "Ventas", "Cajas", "CuentasPorCobrar", "CuentasPorPagar", "Comprobantes", "SecuenciasFiscales", "FacturasElectronicas", "DgiiFiscalConfiguracion", "DgiiFiscalLogs", "DgiiEnviosHistorial" })
+            foreach (var table in new[] { "Usuarios", "Roles", "Permisos", "AuditoriaEventos", "Productos", "Inventario", "Lotes", "Compras", "Ventas", "Caja", "CuentasPorCobrar", "CuentasPorPagar", "Comprobantes", "SecuenciasFiscales", "FacturasElectronicas", "DgiiFiscalConfiguracion", "DgiiFiscalLogs", "DgiiEnviosHistorial" })
             {
                 var exists = TablaExiste(connection, table);
                 var count = exists ? Contar(connection, table) : (int?)null;
