@@ -15,7 +15,7 @@ if (options.DirectSqlProvisioningEnabled) builder.Services.AddHostedService<Prep
 builder.Services.AddRateLimiter(limiter =>
 {
     limiter.RejectionStatusCode = StatusCodes.Status429TooManyRequests;
-    foreach (var (policy, permits) in new[] { ("pair", 10), ("device", 120), ("admin", 120), ("admin-write", 20) })
+    foreach (var (policy, permits) in new[] { ("pair", 10), ("pair-claim", 60), ("device", 120), ("admin", 120), ("admin-write", 20) })
         limiter.AddPolicy(policy, context => RateLimitPartition.GetFixedWindowLimiter(
             context.Connection.RemoteIpAddress?.ToString() ?? "",
             _ => new FixedWindowRateLimiterOptions { PermitLimit = permits, Window = TimeSpan.FromMinutes(1) }));

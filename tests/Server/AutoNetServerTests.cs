@@ -68,5 +68,24 @@ public sealed class AutoNetServerTests : IDisposable
         Assert.Throws<ServerLicenseUnavailableException>(() => license.RequireCurrent());
     }
 
+    /// <summary>The desktop's Client setup claims every 2 s while it waits for approval; the password check stays at 10 a minute.</summary>
+    [Fact]
+    public async Task PairingClaimsKeepPaceWithTheClientWhileRequestsStayLimited()
+    {
+        using var client = Https();
+        async Task<HttpStatusCode> Post(string path)
+        {
+            try { using var response = await client.PostAsync(path, null); return response.StatusCode; }
+            catch (PlatformNotSupportedException) { return HttpStatusCode.InternalServerError; } // past the limiter, at the DPAPI registry
+        }
+        for (var i = 0; i < 31; i++)
+            Assert.NotEqual(HttpStatusCode.TooManyRequests, await Post("/api/autonet/pair/claim"));
+        var requests = new List<HttpStatusCode>();
+        for (var i = 0; i < 11; i++)
+            requests.Add(await Post("/api/autonet/pair/request"));
+        Assert.DoesNotContain(HttpStatusCode.TooManyRequests, requests[..10]);
+        Assert.Equal(HttpStatusCode.TooManyRequests, requests[10]);
+    }
+
     public void Dispose() => factory.Dispose();
 }

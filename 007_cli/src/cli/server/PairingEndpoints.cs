@@ -36,10 +36,10 @@ public static class PairingEndpoints
         {
             var result = registry.Claim(request.DeviceId, request.ClaimSecret);
             return result is null ? Results.NotFound() : Results.Ok(result);
-        }).RequireRateLimiting("pair");
+        }).RequireRateLimiting("pair-claim");
         group.MapPost("/pair/confirm", (VerifyRequest request, PairingRegistry registry) =>
             registry.Confirm(request.DeviceId, request.Token) ?
-            Results.NoContent() : Results.Unauthorized()).RequireRateLimiting("pair");
+            Results.NoContent() : Results.Unauthorized()).RequireRateLimiting("pair-claim");
         group.MapPost("/device/verify", (VerifyRequest request, PairingRegistry registry) =>
             registry.Verify(request.DeviceId, request.Token, false) ?
             Results.Ok(new { Valid = true }) : Results.Unauthorized()).RequireRateLimiting("device");

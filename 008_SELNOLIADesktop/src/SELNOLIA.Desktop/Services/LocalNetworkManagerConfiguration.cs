@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
@@ -70,7 +71,12 @@ internal static class LocalNetworkManagerConfiguration
         Replace(Path.Combine(root, "server-settings.json"),
             Encoding.UTF8.GetBytes(settings.ToJsonString(new JsonSerializerOptions { WriteIndented = true })));
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        await AutoNetDiscovery.CheckLocalHealthAsync(AutoNetDiscovery.LocalOrigin, serverId, timeout.Token);
+        ServerCandidate running;
+        try { running = await AutoNetDiscovery.CheckLocalHealthAsync(AutoNetDiscovery.LocalOrigin, serverId, timeout.Token); }
+        catch (HttpRequestException ex) { throw new InvalidOperationException("El gestor de red no respondio.", ex); }
+        // El gestor lee su configuracion al iniciar: mientras responda con el nombre anterior, lo guardado no esta en uso.
+        if (running.Name != name)
+            throw new InvalidOperationException("El gestor de red sigue con la configuracion anterior.");
     }
 
     private static JsonObject ReadSecrets(string root)

@@ -121,7 +121,7 @@ public sealed class StationInactivityController : IDisposable
         catch(OperationCanceledException) { return; }
         catch(ObjectDisposedException) { return; }
         if(disposed || token.IsCancellationRequested) return;
-        if(ok) state.MarkRenewed(); else Suspend();
+        if(ok) { state.MarkRenewed(); CloseWarning(); } else Suspend();
     }
 
     private void Suspend()

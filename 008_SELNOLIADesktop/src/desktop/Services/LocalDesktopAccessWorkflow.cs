@@ -83,6 +83,6 @@ internal sealed class LocalDesktopAccessWorkflow : IDesktopAccessWorkflow
         cancellation.ThrowIfCancellationRequested();
         return accepted == true && license.LicenciaValida()
             ? DesktopAccessResult.Continue
-            : DesktopAccessResult.Blocked;
+            : DesktopAccessResult.Exit;
     }
 }
